@@ -1,0 +1,10 @@
+namespace NorviTo.Shared.Interfaces
+{
+    public interface ICrypto
+    {
+        /// <summary>
+        /// Returns the hashed password that is passed to LoginAsync.
+        /// </summary>
+        string hashPassword(string rawPassword);
+    }
+}
