@@ -5,9 +5,6 @@ using System.Linq;
 using NorviTo.Shared.Models;
 using System.Threading.Tasks;
 using NorviTo.Shared.Enumerations;
-using Plugin.Connectivity;
-using NorviTo.Shared.Properties;
-using NorviTo.Shared.Helpers;
 using NorviTo.Shared.Interfaces;
 
 namespace NorviTo.Shared.Data

@@ -119,7 +119,7 @@ namespace NorviTo.Shared.Data.Managers
             foreach (Station station in downloadedStations)
             {
                 // check if the station is NEW or EXISTING...
-                if (await _repo.GetStationByIdAsync(station.RemoteId).ConfigureAwait(false) == null)
+                if (await _repo.GetStationByRemoteIdAsync(station.RemoteId).ConfigureAwait(false) == null)
                 {
                     // if it's a NEW station, add it...
                     await InsertStationAsync(station, false).ConfigureAwait(false);
