@@ -127,7 +127,7 @@ namespace NorviTo.Droid
 
         void CreateClassMaps()
         {
-            Mapper.CreateMap<Station, StationViewModel>();
+            Mapper.Initialize(cfg => cfg.CreateMap<Station, StationViewModel>());
         }
 
         #endregion

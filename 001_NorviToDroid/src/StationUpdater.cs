@@ -3,7 +3,7 @@ using Android.Content;
 using NorviTo.Droid.Activities;
 using NorviTo.Shared;
 using NorviTo.Shared.Exceptions;
-using NorviTo.Shared.Extensions;
+using Enumerations = NorviTo.Shared.Enumerations;
 using NorviTo.Shared.Interfaces;
 using NorviTo.Shared.Models;
 using Plugin.Connectivity;
@@ -89,7 +89,7 @@ namespace NorviTo.Droid
                     // type can satisfy the scheduled job's network constraint.
                     if (_settings.UpdatesOverWifiOnly && !CrossConnectivity.Current.ConnectionTypes.Contains(ConnectionType.WiFi))
                     {
-                        var wifiOnlyEntry = new Log() { Message = "Scheduled Station Update Aborted - Not Connected to Wifi", LogTypeId = (int)NorviToLogType.Info, LogDate = DateTime.Now };
+                        var wifiOnlyEntry = new Log() { Message = "Scheduled Station Update Aborted - Not Connected to Wifi", LogTypeId = (int)Enumerations.LogType.Information, LogDate = DateTime.Now };
                         await _logger.AddLogAsync(wifiOnlyEntry);
                     }
                     else
@@ -182,13 +182,13 @@ namespace NorviTo.Droid
                     if (opResult.OperationException != null && opResult.OperationException is NorviToHttpRedirectException)
                     {
                         notificationText = "Connection to NorviTo webservice is being redirected - your connection may be requiring authentication.";
-                        var redirectErrorEntry = new Log() { Message = notificationText, LogTypeId = (int)NorviToLogType.Error, LogDate = DateTime.Now };
+                        var redirectErrorEntry = new Log() { Message = notificationText, LogTypeId = (int)Enumerations.LogType.Error, LogDate = DateTime.Now };
                         await _repo.AddLogAsync(redirectErrorEntry);
                     }
                     else if (opResult.OperationException != null && opResult.OperationException is XmlException)
                     {
                         notificationText = "The downloaded data was invalid, please ensure you can access the NorviTo website [http://www.norvito.co.uk] on your device";
-                        var badXmlEntry = new Log() { Message = notificationText, LogTypeId = (int)NorviToLogType.Error, LogDate = DateTime.Now };
+                        var badXmlEntry = new Log() { Message = notificationText, LogTypeId = (int)Enumerations.LogType.Error, LogDate = DateTime.Now };
                         await _repo.AddLogAsync(badXmlEntry);
                     }
                     else
@@ -197,7 +197,7 @@ namespace NorviTo.Droid
                         // false. A null here would throw and be handled by the outer catch
                         // instead.
                         notificationText = $"Station Update encountered an error [{opResult.OperationException.Message}]";
-                        var genericErrorEntry = new Log() { Message = notificationText, LogTypeId = (int)NorviToLogType.Error, LogDate = DateTime.Now };
+                        var genericErrorEntry = new Log() { Message = notificationText, LogTypeId = (int)Enumerations.LogType.Error, LogDate = DateTime.Now };
                         await _repo.AddLogAsync(genericErrorEntry);
                     }
 
@@ -241,12 +241,12 @@ namespace NorviTo.Droid
                 catch (XmlException)
                 {
                     notificationText = "The downloaded data was invalid, please ensure you can access the NorviTo website [http://www.norvito.co.uk] on your device";
-                    errorLog = new Log() { Message = notificationText, LogTypeId = (int)NorviToLogType.Error, LogDate = DateTime.Now };
+                    errorLog = new Log() { Message = notificationText, LogTypeId = (int)Enumerations.LogType.Error, LogDate = DateTime.Now };
                 }
                 catch (Exception ex)
                 {
                     notificationText = $"Station Update encountered an error [{ex.Message}]";
-                    errorLog = new Log() { Message = notificationText, LogTypeId = (int)NorviToLogType.Error, LogDate = DateTime.Now };
+                    errorLog = new Log() { Message = notificationText, LogTypeId = (int)Enumerations.LogType.Error, LogDate = DateTime.Now };
                 }
                 finally
                 {
@@ -262,7 +262,7 @@ namespace NorviTo.Droid
                     {
                         StationId = 0,
                         Message = $"Initial Data load of {addedCount} stations ({errorCount} Errors)",
-                        LogTypeId = (int)NorviToLogType.InitialDataLoad,
+                        LogTypeId = (int)Enumerations.LogType.SystemMessage,
                         LogDate = DateTime.Now
                     };
 
@@ -280,14 +280,14 @@ namespace NorviTo.Droid
                     Log updateSuccessfulLog = new Log()
                     {
                         Message = $"Station Update Complete: {notificationText}",
-                        LogTypeId = (int)NorviToLogType.Info,
+                        LogTypeId = (int)Enumerations.LogType.Information,
                         LogDate = DateTime.Now
                     };
                     await _repo.AddLogAsync(updateSuccessfulLog);
                 }
                 else
                 {
-                    var updateSuccessfulNoChanges = new Log() { Message = $"Station Update Complete: No updates required", LogTypeId = (int)NorviToLogType.Info, LogDate = DateTime.Now };
+                    var updateSuccessfulNoChanges = new Log() { Message = $"Station Update Complete: No updates required", LogTypeId = (int)Enumerations.LogType.Information, LogDate = DateTime.Now };
                     await _repo.AddLogAsync(updateSuccessfulNoChanges);
                 }
 
@@ -364,7 +364,7 @@ namespace NorviTo.Droid
                 {
                     StationId = 0,
                     Message = $"Error Updating Stations: {notificationText}",
-                    LogTypeId = (int)NorviToLogType.Error,
+                    LogTypeId = (int)Enumerations.LogType.Error,
                     LogDate = DateTime.Now
                 };
                 await _repo.AddLogAsync(updateFailedLog);
@@ -431,7 +431,7 @@ namespace NorviTo.Droid
 
                     switch (updateResult)
                     {
-                        case Enumerations.StationUpdateResult.Inserted:
+                        case Enumerations.StationUpdateResult.Added:
                             addedCount++;
                             if (!runningInitialDataLoad)
                                 await _logger.AddStationUpdateLog(downloadedStation, null);
@@ -452,7 +452,7 @@ namespace NorviTo.Droid
                             {
                                 StationId = downloadedStation.RemoteId,
                                 Message = $" Error Processing Station '{downloadedStation.Name}'",
-                                LogTypeId = (int)NorviToLogType.Error,
+                                LogTypeId = (int)Enumerations.LogType.Error,
                                 LogDate = DateTime.Now
                             };
 
@@ -531,7 +531,7 @@ namespace NorviTo.Droid
                                 {
                                     StationId = deletedStationId,
                                     Message = $"Error Deleting '{targetStation.Name}: {targetStation.Road} {targetStation.PostCode}'",
-                                    LogTypeId = (int)NorviToLogType.Error,
+                                    LogTypeId = (int)Enumerations.LogType.Error,
                                     LogDate = DateTime.Now
                                 };
                                 await _repo.AddLogAsync(errorLog);

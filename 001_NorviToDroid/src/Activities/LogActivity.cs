@@ -99,31 +99,31 @@ namespace NorviTo.Droid.Activities
 				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.All;
 				break;
 			case 1:
-				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.Creation;
+				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.StationAdded;
 				break;
 			case 2:
-				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.Confirm;
+				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.StationDeleted;
 				break;
 			case 3:
-				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.ConfirmClosed;
+				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.PriceIncreased;
 				break;
 			case 4:
-				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.StationClosed;
+				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.PriceDecreased;
 				break;
 			case 5:
-				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.StationReopened;
+				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.PriceConfirmed;
 				break;
 			case 6:
-				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.ConfirmOpen;
+				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.PriceUnknown;
 				break;
 			case 7:
-				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.StationOpened;
+				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.LpgUnavailable;
 				break;
 			case 8:
-				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.FormerName;
+				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.Error;
 				break;
 			case 9:
-				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.Change;
+				_viewModel.LogType = NorviTo.Shared.Enumerations.LogType.Warning;
 				break;
 			}
 		}
@@ -181,8 +181,8 @@ namespace NorviTo.Droid.Activities
 					var editButton = view.FindViewById<Button>(Resource.Id.dialog_editButton);
 					var closeButton = view.FindViewById<ImageButton>(Resource.Id.closeDialog);
 					var copyButton = view.FindViewById<ImageButton>(Resource.Id.copyDialog);
-					editButton.Click += navButton_Click;
-					navButton.Click += editButton_Click;
+					editButton.Click += editButton_Click;
+					navButton.Click += navButton_Click;
 					confirmButton.Visibility = ViewStates.Gone;
 					// Buttons carry the station LocalId in Tag, and the click handlers parse it
 					// back with int.Parse.

@@ -69,7 +69,7 @@ namespace NorviTo.Droid.Activities
             ListView.EmptyView = footer;
 
             // The screen always starts on the nearby list, and OnResume triggers the first load.
-            _currentViewType = StationListType.Nearby;
+            _currentViewType = StationListType.ClosestStations;
         }
 
         async void RefreshButton_Click(object sender, System.EventArgs e)
@@ -138,24 +138,24 @@ namespace NorviTo.Droid.Activities
                 case Resource.Id.menuListStationsConfirmedByMe:                   
 
                     if (_settings.StationListScope == StationListScope.InstalledApp)
-                        await RefreshList(StationListType.ConfirmedByMeForApp);
+                        await RefreshList(StationListType.CheapestUKStations);
                     else if(_settings.StationListScope == StationListScope.Global)
-                        await RefreshList(StationListType.ConfirmedByMeForGlobal);
+                        await RefreshList(StationListType.CheapestStations);
                     else
-                        await RefreshList(StationListType.ConfirmedByMe);
+                        await RefreshList(StationListType.CheapestNonUKStations);
                     break;
                 case Resource.Id.menuListStationsReportedByMe:                    
 
                     if (_settings.StationListScope == StationListScope.InstalledApp)
-                        await RefreshList(StationListType.ReportedByMeForApp);
+                        await RefreshList(StationListType.MostExpensiveUKStations);
                     else if (_settings.StationListScope == StationListScope.Global)
-                        await RefreshList(StationListType.ReportedByMeForGlobal);
+                        await RefreshList(StationListType.MostExpensiveStations);
                     else
-                        await RefreshList(StationListType.ReportedByMe);
+                        await RefreshList(StationListType.MostExpensiveNonUKStations);
 
                     break;
                 case Resource.Id.menuListStationsNearby:
-                    await RefreshList(StationListType.Nearby);
+                    await RefreshList(StationListType.ClosestStations);
                     break;
                 default:
                     Title = "Unknown List Type";
@@ -175,7 +175,7 @@ namespace NorviTo.Droid.Activities
             // which itself shows stations once permission is granted. The next call shows stations
             // directly and resets the flag. This relies on OnResume running again after the system
             // permission dialog.
-            if (_currentViewType == StationListType.Nearby)
+            if (_currentViewType == StationListType.ClosestStations)
             {
                 if (_locationPermissionRequested)
                 {
@@ -232,27 +232,27 @@ namespace NorviTo.Droid.Activities
                 // passes the radius setting in the same position.
                 var result = await _viewModel.GetStations(_currentViewType, 15);
 
-                if (_currentViewType == StationListType.ConfirmedByMe)
+                if (_currentViewType == StationListType.CheapestNonUKStations)
                 {
                     this.SetTitle(Resource.String.confirmedStationsNearbyTitle);
                 }
-                else if (_currentViewType == StationListType.ConfirmedByMeForApp)
+                else if (_currentViewType == StationListType.CheapestUKStations)
                 {
                     this.SetTitle(Resource.String.confirmedStationsInstalledAppTitle);
                 }
-                else if (_currentViewType == StationListType.ConfirmedByMeForGlobal)
+                else if (_currentViewType == StationListType.CheapestStations)
                 {
                     this.SetTitle(Resource.String.confirmedStationsGlobalTitle);
                 }
-                else if (_currentViewType == StationListType.ReportedByMe)
+                else if (_currentViewType == StationListType.MostExpensiveNonUKStations)
                 {
                     this.SetTitle(Resource.String.userStationsNearbyTitle);
                 }
-                else if (_currentViewType == StationListType.ReportedByMeForApp)
+                else if (_currentViewType == StationListType.MostExpensiveUKStations)
                 {
                     this.SetTitle(Resource.String.userStationsInstalledAppTitle);
                 }
-                else if (_currentViewType == StationListType.ReportedByMeForGlobal)
+                else if (_currentViewType == StationListType.MostExpensiveStations)
                 {
                     this.SetTitle(Resource.String.userStationsGlobalTitle);
                 }
@@ -292,8 +292,8 @@ namespace NorviTo.Droid.Activities
 
                 _viewModel.Location = location;
 
-                var stations = await _viewModel.GetStations(StationListType.Nearby, radius);
-                _currentViewType = StationListType.Nearby;
+                var stations = await _viewModel.GetStations(StationListType.ClosestStations, radius);
+                _currentViewType = StationListType.ClosestStations;
 
                 _adapter = new StationListAdapter(this, stations, _settings.LoggedInUser != null);
                 ListView.Adapter = _adapter;
@@ -403,34 +403,34 @@ namespace NorviTo.Droid.Activities
         {
             switch(listType)
             {
-                case StationListType.ConfirmedByMe:
-                case StationListType.ConfirmedByMeForApp:
-                case StationListType.ConfirmedByMeForGlobal:
+                case StationListType.CheapestNonUKStations:
+                case StationListType.CheapestUKStations:
+                case StationListType.CheapestStations:
 
                     if (_settings.StationListScope == StationListScope.InstalledApp)
-                        _currentViewType = StationListType.ConfirmedByMeForApp;
+                        _currentViewType = StationListType.CheapestUKStations;
                     else if (_settings.StationListScope == StationListScope.Global)
-                        _currentViewType = StationListType.ConfirmedByMeForGlobal;
+                        _currentViewType = StationListType.CheapestStations;
                     else
-                        _currentViewType = StationListType.ConfirmedByMe;
+                        _currentViewType = StationListType.CheapestNonUKStations;
 
                     break;
 
-                case StationListType.ReportedByMe:
-                case StationListType.ReportedByMeForApp:
-                case StationListType.ReportedByMeForGlobal:
+                case StationListType.MostExpensiveNonUKStations:
+                case StationListType.MostExpensiveUKStations:
+                case StationListType.MostExpensiveStations:
 
                     if (_settings.StationListScope == StationListScope.InstalledApp)
-                        _currentViewType = StationListType.ReportedByMeForApp;
+                        _currentViewType = StationListType.MostExpensiveUKStations;
                     else if (_settings.StationListScope == StationListScope.Global)
-                        _currentViewType = StationListType.ReportedByMeForGlobal;
+                        _currentViewType = StationListType.MostExpensiveStations;
                     else
-                        _currentViewType = StationListType.ReportedByMe;
+                        _currentViewType = StationListType.MostExpensiveNonUKStations;
 
                     break;
 
-                case StationListType.Nearby:
-                    _currentViewType = StationListType.Nearby;
+                case StationListType.ClosestStations:
+                    _currentViewType = StationListType.ClosestStations;
                     break;                
             }
         }        

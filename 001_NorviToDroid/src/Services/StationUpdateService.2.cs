@@ -103,7 +103,7 @@ namespace NorviTo.Droid.Services
 
                     var noWifiLog = new Log {
                         Message = "Scheduled Station Update Aborted - Not Connected to Wifi",
-                        LogTypeId = (int)Log.LogTypes.Warning,
+                        LogTypeId = (int)LogType.Warning,
                         LogDate = DateTime.Now
                     };
                     // The log write is started without awaiting, so OnStartCommand returns
@@ -216,7 +216,7 @@ namespace NorviTo.Droid.Services
                         notificationText = "Connection to NorviTo webservice is being redirected - your connection may be requiring authentication.";
                         var redirectLog = new Log {
                             Message = notificationText,
-                            LogTypeId = (int)Log.LogTypes.Error,
+                            LogTypeId = (int)LogType.Error,
                             LogDate = DateTime.Now
                         };
                         await _repo.AddLogAsync(redirectLog);
@@ -225,7 +225,7 @@ namespace NorviTo.Droid.Services
                         notificationText = "The downloaded data was invalid, please ensure you can access the NorviTo website [http://www.norvito.example] on your device";
                         var xmlExceptionLog = new Log {
                             Message = notificationText,
-                            LogTypeId = (int)Log.LogTypes.Error,
+                            LogTypeId = (int)LogType.Error,
                             LogDate = DateTime.Now
                         };
                         await _repo.AddLogAsync(xmlExceptionLog);
@@ -234,7 +234,7 @@ namespace NorviTo.Droid.Services
                         notificationText = $"Station Update encountered an error [{opResult.OperationException.Message}]";
                         var errorLog = new Log {
                             Message = notificationText,
-                            LogTypeId = (int)Log.LogTypes.Error,
+                            LogTypeId = (int)LogType.Error,
                             LogDate = DateTime.Now
                         };
                         await _repo.AddLogAsync(errorLog);
@@ -272,7 +272,7 @@ namespace NorviTo.Droid.Services
                     string notificationText = "The downloaded data was invalid, please ensure you can access the NorviTo website [http://www.norvito.example] on your device";
                     errorLog = new Log {
                         Message = notificationText,
-                        LogTypeId = (int)Log.LogTypes.Error,
+                        LogTypeId = (int)LogType.Error,
                         LogDate = DateTime.Now
                     };
                 }
@@ -280,7 +280,7 @@ namespace NorviTo.Droid.Services
                     string notificationText = $"Station Update encountered an error [{ex.Message}]";
                     errorLog = new Log {
                         Message = notificationText,
-                        LogTypeId = (int)Log.LogTypes.Error,
+                        LogTypeId = (int)LogType.Error,
                         LogDate = DateTime.Now
                     };
                 }
@@ -293,7 +293,7 @@ namespace NorviTo.Droid.Services
                     var logEntry = new Log {
                         StationId = 0,
                         Message = $"Initial Data load of {addedCount} stations ({errorCount} Errors)",
-                        LogTypeId = (int)Log.LogTypes.Update,
+                        LogTypeId = (int)LogType.SystemMessage,
                         LogDate = DateTime.Now
                     };
                     await _repo.AddLogAsync(logEntry);
@@ -304,7 +304,7 @@ namespace NorviTo.Droid.Services
                 if (addedCount + updatedCount + deletedCount > 0) {
                     Log resultLog = new Log {
                         Message = $"Station Update Complete: {notificationTextResult}",
-                        LogTypeId = (int)Log.LogTypes.Warning,
+                        LogTypeId = (int)LogType.Warning,
                         LogDate = DateTime.Now
                     };
                     await _repo.AddLogAsync(resultLog);
@@ -312,7 +312,7 @@ namespace NorviTo.Droid.Services
                 else {
                     Log resultLog = new Log {
                         Message = $"Station Update Complete: No updates required",
-                        LogTypeId = (int)Log.LogTypes.Warning,
+                        LogTypeId = (int)LogType.Warning,
                         LogDate = DateTime.Now
                     };
                     await _repo.AddLogAsync(resultLog);
@@ -385,7 +385,7 @@ namespace NorviTo.Droid.Services
                 Log errorLog = new Log {
                     StationId = 0,
                     Message = $"Error Updating Stations: {currentExceptionText}",
-                    LogTypeId = (int)Log.LogTypes.Error,
+                    LogTypeId = (int)LogType.Error,
                     LogDate = DateTime.Now
                 };
                 await _repo.AddLogAsync(errorLog);
@@ -473,7 +473,7 @@ namespace NorviTo.Droid.Services
                                 var errorLog = new Log {
                                     StationId = downloadedStation.RemoteId,
                                     Message = $" Error Processing Station '{downloadedStation.Name}'",
-                                    LogTypeId = (int)Log.LogTypes.Error,
+                                    LogTypeId = (int)LogType.Error,
                                     LogDate = DateTime.Now
                                 };
                                 if (!runningInitialDataLoad) {
@@ -541,7 +541,7 @@ namespace NorviTo.Droid.Services
                                     var errorLog = new Log {
                                         StationId = deletedStationId,
                                         Message = $"Error Deleting '{targetStation.Name}: {targetStation.Road} {targetStation.PostCode}'",
-                                        LogTypeId = (int)Log.LogTypes.Error,
+                                        LogTypeId = (int)LogType.Error,
                                         LogDate = DateTime.Now
                                     };
                                     await _repo.AddLogAsync(errorLog);

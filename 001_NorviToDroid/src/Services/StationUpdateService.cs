@@ -45,7 +45,7 @@ namespace NorviTo.Droid.Services
             }
             else
             {
-                int jobId = context.Resources.GetInteger(Resource.Integer.UpdateStationsJobId);
+                int jobId = context.Resources.GetInteger(Resource.Integer.dataUpdateJobId);
                 var jobScheduler = (JobScheduler)context.GetSystemService(Context.JobSchedulerService);
 
                 // Only Schedule job if not already in pending jobs list (i.e. Existing Schedule).
