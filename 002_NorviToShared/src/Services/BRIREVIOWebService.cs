@@ -18,7 +18,7 @@ namespace NorviTo.Shared.Services
         {
             try
             {
-                var brirevioRequestUrl = string.Format("{0}/api/version-info", "http://api.webservice.example");
+                var brirevioRequestUrl = string.Format("{0}/api/version-info", Environment.GetEnvironmentVariable("NORVITO_API_URL") ?? "http://api.webservice.example");
                 var response = await _httpClient.GetAsync(new Uri(brirevioRequestUrl)).ConfigureAwait(false);
                 var responseString = await (response.Content.ReadAsStringAsync().ConfigureAwait(false));
                 // Fields are matched by the hyphenated JSON names declared on AppVersionInfo.

@@ -15,16 +15,18 @@ namespace NorviTo.Shared.Services
         /// <summary>
         /// Searches within 8000 metres of the given point, limited to the gas_station place type.
         /// </summary>
-        private const string PLACES_SEARCH_URL = "https://maps.googleapis.com/maps/api/place/nearbysearch/json?key=YOUR_GOOGLE_API_KEY&location={0},{1}&radius=8000&type=gas_station";
-        private const string PLACE_DETAILS_URL = "https://maps.googleapis.com/maps/api/place/details/json?key=YOUR_GOOGLE_API_KEY&placeid={0}";
+        private const string PLACES_SEARCH_URL = "{2}/maps/api/place/nearbysearch/json?key=YOUR_GOOGLE_API_KEY&location={0},{1}&radius=8000&type=gas_station";
+        private const string PLACE_DETAILS_URL = "{1}/maps/api/place/details/json?key=YOUR_GOOGLE_API_KEY&placeid={0}";
         private static HttpClient _httpClient = new HttpClient();
+        // The Places address comes from the NORVITO_PLACES_URL setting, read on each call.
+        private static string PlacesUrl => Environment.GetEnvironmentVariable("NORVITO_PLACES_URL") ?? "https://maps.googleapis.com";
 
         public async Task<IEnumerable<PlaceItem>> GetNearbyStations(double latitude, double longitude)
         {
             List<PlaceItem> results = new List<PlaceItem>();
             try
             {
-                var request = string.Format(PLACES_SEARCH_URL, latitude, longitude);
+                var request = string.Format(PLACES_SEARCH_URL, latitude, longitude, PlacesUrl);
                 string responseString = await (await _httpClient.GetAsync(new Uri(request)).ConfigureAwait(false)).Content.ReadAsStringAsync().ConfigureAwait(false);
                 JObject responseObject = (JObject)JsonConvert.DeserializeObject(responseString);
                 // Any status other than "OK" leaves the list empty, so callers get no stations
@@ -57,7 +59,7 @@ namespace NorviTo.Shared.Services
         /// </summary>
         public async Task<PlaceItem> GetPlaceById(string placeId)
         {
-            string request = string.Format(PLACE_DETAILS_URL, placeId);
+            string request = string.Format(PLACE_DETAILS_URL, placeId, PlacesUrl);
             PlaceItem result = null;
             try
             {
