@@ -50,11 +50,10 @@ namespace NorviTo.Shared.Data
             // Create the tables if they don't exist.
             try
             {
-                // The table creation tasks are not awaited, so this try only catches synchronous
-                // failures and a query issued straight after construction can run before the
-                // tables exist.
-                Connection.CreateTableAsync<Station>();
-                Connection.CreateTableAsync<Log>();
+                // The table creation is waited for, so a query issued straight after construction
+                // finds the tables.
+                Connection.CreateTableAsync<Station>().Wait();
+                Connection.CreateTableAsync<Log>().Wait();
             }
             catch (Exception e)
             {
