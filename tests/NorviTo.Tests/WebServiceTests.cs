@@ -1,7 +1,6 @@
 using NorviTo.Shared.Data;
 using NorviTo.Shared.Data.Managers;
 using NorviTo.Shared.Exceptions;
-using NorviTo.Shared.Interfaces;
 using NorviTo.Shared.Models;
 using NorviTo.Shared.Services;
 using System;
@@ -28,10 +27,10 @@ namespace NorviTo.Tests
             _server = server;
         }
 
-        private async Task<(StationManager, NorviToRepository, Settings)> CreateStationManagerAsync()
+        private async Task<(StationManager, NorviToRepository, TestSettings)> CreateStationManagerAsync()
         {
             var repo = new NorviToRepository(Path.Combine(Path.GetTempPath(), "norvito-" + Guid.NewGuid().ToString("N") + ".db3"));
-            var settings = new Settings { LoggedInUser = await _webService.LoginAsync("tester@mail.example", StubServerFixture.PasswordHash) };
+            var settings = new TestSettings { LoggedInUser = await _webService.LoginAsync("tester@mail.example", StubServerFixture.PasswordHash) };
             return (new StationManager(repo, _webService, settings), repo, settings);
         }
 
@@ -145,36 +144,6 @@ namespace NorviTo.Tests
             PlaceItem place = await google.GetPlaceById("levenshulme-filling-station");
             Assert.Equal("1020 Stockport Road, Manchester M19 3WX, UK", place.Address);
             Assert.Equal(53.444, place.Latitude);
-        }
-
-        /// <summary>
-        /// Settings held in memory, for the managers under test.
-        /// </summary>
-        private class Settings : ISettings
-        {
-            public User LoggedInUser { get; set; }
-            public string Username => LoggedInUser?.Username;
-            public bool EnableBackgroundUpdates { get; set; }
-            public bool UpdatesOverWifiOnly { get; set; }
-            public bool EnableNotifications { get; set; }
-            public bool EnableRealtimeCrashReporting { get; set; }
-            public int NearbyRadius { get; set; }
-            public int LogRetentionDays { get; set; }
-            public decimal YellowThreshold { get; set; }
-            public decimal RedThreshold { get; set; }
-            public MapPosition LastKnownMapPosition { get; set; }
-            public bool MapUpdatePending { get; set; }
-            public bool InitialDataLoadCompleted { get; set; }
-            public int ClipboardOptions { get; set; }
-            public int StationListScope { get; set; }
-            public long LastVersionCheck { get; set; }
-            public void SetSettingsFlag(string key, bool flagSetting) { }
-            public bool HasNearbyRadiusSettingAlertBeenShown() => false;
-            public void NearbyRadiusSettingAlertHaveBeenShown() { }
-            public bool HaveVersionDetailsBeenShown(string key) => false;
-            public void VersionDetailsHaveBeenShown(string key) { }
-            public bool HasOneTimePopupBeenDisplayed(string key) => false;
-            public void OneTimePopupHasBeenDisplayed(string key) { }
         }
     }
 }
