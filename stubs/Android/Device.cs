@@ -61,16 +61,16 @@ namespace Android.Host
 
         /// <param name="appType">The app's Application class.</param>
         /// <param name="appRoot">The folder that holds Resources/, Assets/ and Properties/AndroidManifest.xml.</param>
-        /// <param name="dataDir">The app's data folder (shared_prefs/, files/).</param>
+        /// <param name="dataDir">The app's data folder (shared_prefs/, Documents/).</param>
         public Device(Type appType, string appRoot = null, string dataDir = null)
         {
             Current = this;
             _appType = appType;
             Resources = new AppResources(appType.Assembly, appRoot ?? AppContext.BaseDirectory);
             DataDir = Path.GetFullPath(dataDir ?? Path.Combine(AppContext.BaseDirectory, "device-data"));
-            Directory.CreateDirectory(Path.Combine(DataDir, "files"));
-            // On the device the app's documents folder is its files folder.
-            Environment.SetEnvironmentVariable("HOME", Path.Combine(DataDir, "files"));
+            // The app's documents folder (where it keeps its database) is inside its data folder.
+            Directory.CreateDirectory(Path.Combine(DataDir, "Documents"));
+            Environment.SetEnvironmentVariable("HOME", DataDir);
             Preferences = new SharedPreferences(Path.Combine(DataDir, "shared_prefs", Resources.PackageName + "_preferences.xml"));
             Looper = new UiLooper(Crash);
             HttpWatch.Start();
