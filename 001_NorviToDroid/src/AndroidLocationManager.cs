@@ -6,7 +6,7 @@ using NorviTo.Shared.Models;
 
 using Android.Content;
 
-using Android.Util;
+using Log = Android.Util.Log;
 
 namespace NorviTo.Droid
 {

@@ -6,7 +6,7 @@ using System.Linq;
 using Android.App;
 using Android.App.Job;
 using Android.Content;
-using Android.Util;
+using Log = Android.Util.Log;
 using Android.OS;
 
 using Amazon;

@@ -232,12 +232,12 @@ namespace NorviTo.Droid.Services
                     }
                     else {
                         notificationText = $"Station Update encountered an error [{opResult.OperationException.Message}]";
-                        var errorLog = new Log {
+                        var genericErrorLog = new Log {
                             Message = notificationText,
                             LogTypeId = (int)LogType.Error,
                             LogDate = DateTime.Now
                         };
-                        await _repo.AddLogAsync(errorLog);
+                        await _repo.AddLogAsync(genericErrorLog);
                     }
 
                     if (_settings.EnableNotifications) {
