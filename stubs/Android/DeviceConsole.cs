@@ -230,6 +230,11 @@ host:   boot  jobs  alarms  location <lat> <lng>  providers on|off  network wifi
 
         void Back()
         {
+            if (_device.PermissionRequest != null)
+            {
+                _device.AnswerPermission("", false);
+                return;
+            }
             var dialog = Top.Dialogs.LastOrDefault();
             if (dialog != null)
             {

@@ -15,6 +15,8 @@ namespace Android.Host
         readonly Action<Exception> _onCrash;
         int _running;
 
+        readonly int _baseline = Busy();
+
         public UiLooper(Action<Exception> onCrash)
         {
             _onCrash = onCrash;
@@ -69,9 +71,18 @@ namespace Android.Host
             }
         }
 
+        /// <summary>The thread-pool threads at work, besides the caller.</summary>
+        static int Busy()
+        {
+            ThreadPool.GetMaxThreads(out int max, out _);
+            ThreadPool.GetAvailableThreads(out int available, out _);
+            return max - available - (Thread.CurrentThread.IsThreadPoolThread ? 1 : 0);
+        }
+
         /// <summary>
         /// Waits until the app's work has settled: the UI queue is empty, no HTTP request is in
-        /// flight and the thread pool has had nothing to do for a short while; at most the bound.
+        /// flight and the thread pool has nothing queued and no more threads at work than before
+        /// the app started (or has completed nothing) for a short while; at most the bound.
         /// </summary>
         public void Settle(int boundMs = 15000, int quietMs = 200)
         {
@@ -82,7 +93,7 @@ namespace Android.Host
             {
                 Thread.Sleep(20);
                 long now = ThreadPool.CompletedWorkItemCount;
-                bool idle = IsIdle && HttpWatch.InFlight == 0 && ThreadPool.PendingWorkItemCount == 0 && now == completed;
+                bool idle = IsIdle && HttpWatch.InFlight == 0 && ThreadPool.PendingWorkItemCount == 0 && (now == completed || Busy() <= _baseline);
                 quiet = idle ? quiet + 20 : 0;
                 completed = now;
             }
