@@ -4,8 +4,10 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 PORT=${PORT:-5080}
-dotnet build example/Example.csproj -nologo -v q >&2
-dotnet build stubs/Servers/NorviTo.StubServers.csproj -nologo -v q >&2
+LOG="${TMPDIR:-/tmp}/norvito-build.log"
+for p in example/Example.csproj stubs/Servers/NorviTo.StubServers.csproj; do
+  dotnet build "$p" -nologo > "$LOG" 2>&1 || { cat "$LOG" >&2; exit 1; }
+done
 dotnet stubs/Servers/bin/Debug/net10.0/NorviTo.StubServers.dll "$PORT" > "${TMPDIR:-/tmp}/norvito-stub-server.log" &
 SERVER=$!
 trap 'kill $SERVER' EXIT

@@ -117,7 +117,7 @@ namespace Android.Host
             Looper.Run(() => StartActivity(App, new Intent(App, main), -1));
         }
 
-        /// <summary>Delivers BOOT_COMPLETED to the receivers that the manifest declares for it.</summary>
+        /// <summary>The device has booted: BOOT_COMPLETED goes to the receivers that the manifest declares for it.</summary>
         public void BootCompleted()
         {
             if (!Resources.Permissions.Contains(Manifest.Permission.ReceiveBootCompleted))

@@ -21,6 +21,7 @@ namespace Android.Host
 @"user:   tap <id|text> [n]        type <id> <text>         select <id> <position|text>
         pick <id> <value>         turn <id> up|down        menu <id|title>
         dialog <button text|positive|negative|neutral>     back      notification <id>
+        launch (the app's icon)
 host:   boot  jobs  alarms  location <lat> <lng>  providers on|off  network wifi|mobile|none
         grant|deny <permission word>  sdk <n>  log [lines]  screen  help  quit
 (n counts matches from 0, e.g. the button in list row n)";
@@ -85,6 +86,7 @@ host:   boot  jobs  alarms  location <lat> <lng>  providers on|off  network wifi
                     case "back": OnUi(Back); break;
                     case "notification": OnUi(() => OpenNotification(int.Parse(Arg(1)))); break;
                     case "boot": _device.BootCompleted(); break;
+                    case "launch": _device.Launch(); break;
                     case "jobs": _device.RunJobs(); break;
                     case "alarms": _device.FireAlarms(); break;
                     case "location": _device.SetLocation(double.Parse(Arg(1), CultureInfo.InvariantCulture), double.Parse(Arg(2), CultureInfo.InvariantCulture)); break;

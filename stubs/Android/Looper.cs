@@ -55,7 +55,7 @@ namespace Android.Host
             }
             if (error != null)
             {
-                throw error;
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
             }
         }
 
