@@ -197,6 +197,10 @@ host:   boot  jobs  alarms  location <lat> <lng>  providers on|off  network wifi
                 return;
             }
             var adapter = ((AdapterView)view).Adapter;
+            if (adapter == null || adapter.Count == 0)
+            {
+                throw new ArgumentException($"'{target}' has no items");
+            }
             int position = int.TryParse(choice, out var i) ? i : Enumerable.Range(0, adapter.Count)
                 .First(p => Shown(adapter.GetView(p, null, (ViewGroup)view)).OfType<TextView>().Any(t => t.Text.Contains(choice, StringComparison.OrdinalIgnoreCase)));
             if (view is Spinner spinner)

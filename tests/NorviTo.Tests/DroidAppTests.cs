@@ -48,6 +48,7 @@ namespace NorviTo.Tests
             console.Execute("menu menuPreferences");
             console.Execute("tap EnableDevOptions");
             var map = console.Execute("back");
+            Assert.Empty(device.Crashes);
 
             // Refresh and Logout open no screen.
             var items = Regex.Matches(map.Split('\n').Single(l => l.StartsWith("menu: ")), @"(\w+) ""(\w+)")
