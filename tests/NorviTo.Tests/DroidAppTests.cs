@@ -12,17 +12,10 @@ namespace NorviTo.Tests
     /// The app on the device stand-in, driven through the device console as a user would.
     /// </summary>
     [Collection("StubServer")]
-    public class DroidAppTests : IDisposable
+    public class DroidAppTests
     {
-        private readonly string _dataDir = Path.Combine(Path.GetTempPath(), "norvito-device-" + Guid.NewGuid().ToString("N"));
-
         public DroidAppTests(StubServerFixture server)
         {
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_dataDir, true);
         }
 
         /// <summary>
@@ -33,11 +26,9 @@ namespace NorviTo.Tests
         [Fact]
         public void EveryScreenOfTheLauncherMenuLaysOut()
         {
-            var device = new Device(typeof(NorviToApplication), dataDir: _dataDir);
-            device.Boot();
-            device.Launch();
-            var console = new DeviceConsole(device, TextWriter.Null);
-            device.Looper.Settle();
+            using var app = new AppOnDevice();
+            var device = app.Device;
+            var console = app.Console;
             Assert.StartsWith("=== NorviTo [StationMapActivity]", console.Screen());
 
             console.Execute("dialog OK");
