@@ -2,7 +2,6 @@ using Android.Host;
 using NorviTo.Droid;
 using System;
 using System.IO;
-using System.Linq;
 
 namespace NorviTo.Tests
 {
@@ -33,7 +32,10 @@ namespace NorviTo.Tests
         /// <summary>Runs the console commands in turn and returns the last screen.</summary>
         public string Run(params string[] commands)
         {
-            return commands.Select(Console.Execute).LastOrDefault() ?? Console.Screen();
+            string screen = Console.Screen();
+            foreach (var command in commands)
+                screen = Console.Execute(command);
+            return screen;
         }
 
         public void Dispose()
