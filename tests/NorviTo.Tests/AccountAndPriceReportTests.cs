@@ -31,11 +31,6 @@ namespace NorviTo.Tests
         }
 
         /// <summary>AppOnDevice.Run executes only the last command of several (Select, then LastOrDefault).</summary>
-        static string Run(AppOnDevice app, params string[] commands)
-        {
-            return commands.Select(app.Console.Execute).ToList().Last();
-        }
-
         static string Row(string screen, int n)
         {
             return screen.Split('\n').Single(l => l.Contains("[" + n + "] description"));
@@ -43,7 +38,7 @@ namespace NorviTo.Tests
 
         static string Login(AppOnDevice app, string name, string password)
         {
-            return Run(app, "type usernameEntry " + name, "type passwordEntry " + password, "tap loginButton");
+            return app.Run("type usernameEntry " + name, "type passwordEntry " + password, "tap loginButton");
         }
 
         [Fact]
@@ -51,19 +46,19 @@ namespace NorviTo.Tests
         {
             using var app = new AppOnDevice();
             var name = "member-" + Guid.NewGuid().ToString("N");
-            Run(app, "dialog OK", "menu menuLogin", "tap registerButton");
+            app.Run("dialog OK", "menu menuLogin", "tap registerButton");
 
-            Assert.Contains("toast: Username is required", Run(app, "tap registerOkButton"));
-            Assert.Contains("toast: Email Address is required", Run(app, "type registerUsernameEntry " + name, "tap registerOkButton"));
-            Assert.Contains("toast: Password is required", Run(app, "type registerEmailEntry a@mail.example", "tap registerOkButton"));
-            Assert.Contains("toast: Password must be at least 8 characters", Run(app, "type registerPasswordEntry 1234567", "tap registerOkButton"));
+            Assert.Contains("toast: Username is required", app.Run("tap registerOkButton"));
+            Assert.Contains("toast: Email Address is required", app.Run("type registerUsernameEntry " + name, "tap registerOkButton"));
+            Assert.Contains("toast: Password is required", app.Run("type registerEmailEntry a@mail.example", "tap registerOkButton"));
+            Assert.Contains("toast: Password must be at least 8 characters", app.Run("type registerPasswordEntry 1234567", "tap registerOkButton"));
 
-            var login = Run(app, "type registerPasswordEntry 12345678", "tap registerOkButton");
+            var login = app.Run("type registerPasswordEntry 12345678", "tap registerOkButton");
             Assert.StartsWith("=== Login [LoginActivity]", login);
             Assert.Contains("--- dialog: Registration Successful ---", login);
 
-            Run(app, "dialog OK", "menu menuLogin", "tap registerButton", "type registerUsernameEntry " + name, "type registerEmailEntry a@mail.example", "type registerPasswordEntry 12345678");
-            var refused = Run(app, "tap registerOkButton");
+            app.Run("dialog OK", "menu menuLogin", "tap registerButton", "type registerUsernameEntry " + name, "type registerEmailEntry a@mail.example", "type registerPasswordEntry 12345678");
+            var refused = app.Run("tap registerOkButton");
             Assert.StartsWith("=== Register [RegisterActivity]", refused);
             Assert.Contains("toast: That username is already taken", refused);
             Assert.Empty(app.Device.Crashes);
@@ -74,7 +69,7 @@ namespace NorviTo.Tests
         {
             using var app = new AppOnDevice();
             var name = NewMember();
-            Run(app, "dialog OK", "menu menuAddStation");
+            app.Run("dialog OK", "menu menuAddStation");
 
             var wrong = Login(app, name, "wrongpass");
             Assert.StartsWith("=== Login [LoginActivity]", wrong);
@@ -84,7 +79,7 @@ namespace NorviTo.Tests
             Assert.IsType<AddStationWizard>(app.Device.Stack.Last());
             Assert.Contains(app.Device.Log, l => l.Contains("User Logged In") && l.Contains(name));
 
-            var again = Run(app, "back", "menu menuLogin", "menu menuLogin");
+            var again = app.Run("back", "menu menuLogin", "menu menuLogin");
             Assert.Contains("usernameEntry EditText \"" + name + "\"", again);
             Assert.Empty(app.Device.Crashes);
         }
@@ -94,14 +89,14 @@ namespace NorviTo.Tests
         {
             using var app = new AppOnDevice();
             var name = NewMember();
-            Run(app, "dialog OK", "menu menuLogin", "network none");
+            app.Run("dialog OK", "menu menuLogin", "network none");
             Assert.Contains("toast: Unable to access Internet, please try again later.", Login(app, name, "norvito123"));
 
-            Run(app, "network wifi");
+            app.Run("network wifi");
             _server.Server.Stop();
             try
             {
-                Assert.Contains("toast: Login Failed - ", Run(app, "tap loginButton"));
+                Assert.Contains("toast: Login Failed - ", app.Run("tap loginButton"));
             }
             finally
             {
@@ -112,13 +107,13 @@ namespace NorviTo.Tests
             File.WriteAllText(hotspot, "http://hotspot.example/login");
             try
             {
-                Assert.Contains("is being redirected", Run(app, "tap loginButton"));
+                Assert.Contains("is being redirected", app.Run("tap loginButton"));
             }
             finally
             {
                 File.Delete(hotspot);
             }
-            Assert.StartsWith("=== NorviTo [StationMapActivity]", Run(app, "dialog OK"));
+            Assert.StartsWith("=== NorviTo [StationMapActivity]", app.Run("dialog OK"));
         }
 
         [Fact]
@@ -129,28 +124,28 @@ namespace NorviTo.Tests
             {
                 using var app = new AppOnDevice();
                 var name = NewMember();
-                Run(app, "dialog OK", "menu menuLogin");
+                app.Run("dialog OK", "menu menuLogin");
                 Login(app, name, "norvito123");
-                var list = Run(app, "menu menuStationLists", "dialog OK", "deny location", "menu menuListStationsConfirmedByMe", "dialog OK");
+                var list = app.Run("menu menuStationLists", "dialog OK", "deny location", "menu menuListStationsConfirmedByMe", "dialog OK");
                 var today = "lastupdated TextView \"" + DateTime.Now.ToShortDateString() + "\"";
                 var first = Row(list, 0);
 
-                list = Run(app, "tap editButton 0", "pick np_PriceTens 5", "pick np_PriceUnits 0", "pick np_PriceDecimal 1", "tap btnUpdatePrice");
+                list = app.Run("tap editButton 0", "pick np_PriceTens 5", "pick np_PriceUnits 0", "pick np_PriceDecimal 1", "tap btnUpdatePrice");
                 Assert.Contains("toast: Station Price Updated", list);
                 Assert.StartsWith(first.Substring(0, first.IndexOf(" price ")) + " price TextView \"50.1\"  " + today, Row(list, 0));
 
                 int stale = Enumerable.Range(0, 8).First(i => !Row(list, i).Contains(today));
                 var row = Row(list, stale);
-                list = Run(app, "tap editButton " + stale, "tap btnConfirmPrice");
+                list = app.Run("tap editButton " + stale, "tap btnConfirmPrice");
                 Assert.Contains("toast: Station Price Confirmed", list);
                 Assert.Equal(Regex.Replace(row, "lastupdated TextView \"[^\"]*\"", today), Row(list, stale));
 
                 var users = DataFile.Read<List<UserRecord>>(_server.DataFolder, "users.json");
                 users.Single(u => u.Username == name).SessionTokens.Clear();
                 DataFile.Write(_server.DataFolder, "users.json", users);
-                var screen = Run(app, "tap editButton 2", "turn np_PriceDecimal down", "tap btnUpdatePrice");
+                var screen = app.Run("tap editButton 2", "turn np_PriceDecimal down", "tap btnUpdatePrice");
                 Assert.Contains("toast: Station Price Update Failed - Please Try Again", screen);
-                Assert.Equal(Row(list, 2), Row(Run(app, "back"), 2));
+                Assert.Equal(Row(list, 2), Row(app.Run("back"), 2));
                 Assert.Empty(app.Device.Crashes);
             }
             finally
