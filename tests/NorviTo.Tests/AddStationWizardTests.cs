@@ -20,19 +20,11 @@ namespace NorviTo.Tests
 ]");
         }
 
-        /// <summary>Runs every command in turn (AppOnDevice.Run's Select+LastOrDefault runs only the last).</summary>
-        private static string Run(AppOnDevice app, params string[] commands)
-        {
-            string screen = null;
-            foreach (string command in commands)
-                screen = app.Console.Execute(command);
-            return screen;
-        }
 
         private static AppOnDevice LoggedInAt(string location)
         {
             var app = new AppOnDevice();
-            Run(app, "dialog OK", "menu menuLogin", "type usernameEntry tester@mail.example", "type passwordEntry norvito123", "tap loginButton", location == null ? "screen" : "location " + location);
+            app.Run("dialog OK", "menu menuLogin", "type usernameEntry tester@mail.example", "type passwordEntry norvito123", "tap loginButton", location == null ? "screen" : "location " + location);
             return app;
         }
 
@@ -41,13 +33,13 @@ namespace NorviTo.Tests
         {
             using (var app = LoggedInAt("57.4865 -4.2165"))
             {
-                Assert.Contains("[0] android:Text1 TextView \"Inverness Autogas\"", Run(app, "menu menuAddStation"));
-                Run(app, "select NearbySeachResults 0", "select spnCarriageway 1", "pick np_PriceDecimal 9", "pick np_PriceUnits 1", "pick np_PriceTens 7");
-                string map = Run(app, "tap btnAddStation");
+                Assert.Contains("[0] android:Text1 TextView \"Inverness Autogas\"", app.Run("menu menuAddStation"));
+                app.Run("select NearbySeachResults 0", "select spnCarriageway 1", "pick np_PriceDecimal 9", "pick np_PriceUnits 1", "pick np_PriceTens 7");
+                string map = app.Run("tap btnAddStation");
                 Assert.StartsWith("=== NorviTo [StationMapActivity]", map);
                 Assert.Contains("toast: Station Added Successfully\ntoast: New Station Added", map.Replace("\r", ""));
 
-                string nearby = Run(app, "menu menuStationLists", "grant location");
+                string nearby = app.Run("menu menuStationLists", "grant location");
                 Assert.Contains("list: 1 item(s)", nearby);
                 Assert.Contains("\"Inverness Autogas\"  road TextView \"Harbour Road, Inverness\"  postcode TextView \"IV1 1SY\"  price TextView \"71.9\"", nearby);
             }
@@ -55,7 +47,7 @@ namespace NorviTo.Tests
             // a new device downloads it from the server; the same postcode and carriageway are refused
             using (var app = LoggedInAt("57.4865 -4.2165"))
             {
-                string step2 = Run(app, "menu menuAddStation", "select NearbySeachResults 0", "select spnCarriageway 1", "tap btnAddStation");
+                string step2 = app.Run("menu menuAddStation", "select NearbySeachResults 0", "select spnCarriageway 1", "tap btnAddStation");
                 Assert.Contains("[AddStationWizard]", step2);
                 Assert.Contains("toast: A station already exists with the specified postcode & carriageway", step2);
                 Assert.Empty(app.Device.Crashes);
@@ -66,38 +58,38 @@ namespace NorviTo.Tests
         public void Step2_SplitsThePostcodeOffTheAddress_BackPicksAgain_CancelCloses()
         {
             using var app = LoggedInAt("53.4705 -2.2150");
-            string step2 = Run(app, "menu menuAddStation", "select NearbySeachResults 1");
+            string step2 = app.Run("menu menuAddStation", "select NearbySeachResults 1");
             Assert.Contains("txtAddress EditText \"1020 Stockport Road, Manchester\"", step2);
             Assert.Contains("txtPostCode EditText \"M19 3WX\"", step2);
 
-            Run(app, "back", "back", "location 50.79 6.09", "menu menuAddStation");
-            step2 = Run(app, "select NearbySeachResults 0");
+            app.Run("back", "back", "location 50.79 6.09", "menu menuAddStation");
+            step2 = app.Run("select NearbySeachResults 0");
             Assert.Contains("txtAddress EditText \"Julicher Strasse 100, 52070 Aachen, Germany\"", step2);
             Assert.Contains("txtPostCode EditText \"\"", step2);
             Assert.Contains("toast: Unable to resolve Postcode", step2);
-            Assert.Contains("[AddStationWizard]", Run(app, "back"));
-            Assert.Contains("NearbySeachResults list: 1 item(s)", Run(app, "screen"));
+            Assert.Contains("[AddStationWizard]", app.Run("back"));
+            Assert.Contains("NearbySeachResults list: 1 item(s)", app.Run("screen"));
 
-            Run(app, "select NearbySeachResults 0");
-            Assert.StartsWith("=== NorviTo [StationMapActivity]", Run(app, "tap btnCancel"));
+            app.Run("select NearbySeachResults 0");
+            Assert.StartsWith("=== NorviTo [StationMapActivity]", app.Run("tap btnCancel"));
         }
 
         [Fact]
         public void Step2_WheelsCarryLikeAnOdometer_AddNeedsANameAndAPrice()
         {
             using var app = LoggedInAt("53.4705 -2.2150");
-            Run(app, "menu menuAddStation", "select NearbySeachResults 0", "pick np_PriceDecimal 9", "pick np_PriceUnits 8", "pick np_PriceTens 0");
+            app.Run("menu menuAddStation", "select NearbySeachResults 0", "pick np_PriceDecimal 9", "pick np_PriceUnits 8", "pick np_PriceTens 0");
             string Wheels(string screen) => string.Join(" ", System.Array.ConvertAll(new[] { "Tens", "Units", "Decimal" }, w => screen.Split("np_Price" + w + " NumberPicker ")[1].Substring(0, 3)));
 
-            Assert.Equal("[0] [9] [0]", Wheels(Run(app, "turn np_PriceDecimal up")));
-            Assert.Equal("[0] [8] [9]", Wheels(Run(app, "turn np_PriceDecimal down")));
-            Assert.Equal("[1] [0] [0]", Wheels(Run(app, "pick np_PriceUnits 9", "turn np_PriceDecimal up")));
-            Assert.Equal("[0] [9] [9]", Wheels(Run(app, "turn np_PriceDecimal down")));
+            Assert.Equal("[0] [9] [0]", Wheels(app.Run("turn np_PriceDecimal up")));
+            Assert.Equal("[0] [8] [9]", Wheels(app.Run("turn np_PriceDecimal down")));
+            Assert.Equal("[1] [0] [0]", Wheels(app.Run("pick np_PriceUnits 9", "turn np_PriceDecimal up")));
+            Assert.Equal("[0] [9] [9]", Wheels(app.Run("turn np_PriceDecimal down")));
 
-            Assert.Contains("btnAddStation Button \"Add Station\" (disabled)", Run(app, "type txtStationName"));
-            Run(app, "type txtStationName Ardwick Forecourt", "pick np_PriceDecimal 0", "pick np_PriceTens 0");
-            Assert.Contains("toast: You have not specified a valid price", Run(app, "tap btnAddStation"));
-            Assert.Contains("toast: You must specified a Name and Address/Road", Run(app, "pick np_PriceDecimal 1", "type txtAddress", "tap btnAddStation"));
+            Assert.Contains("btnAddStation Button \"Add Station\" (disabled)", app.Run("type txtStationName"));
+            app.Run("type txtStationName Ardwick Forecourt", "pick np_PriceDecimal 0", "pick np_PriceTens 0");
+            Assert.Contains("toast: You have not specified a valid price", app.Run("tap btnAddStation"));
+            Assert.Contains("toast: You must specified a Name and Address/Road", app.Run("pick np_PriceDecimal 1", "type txtAddress", "tap btnAddStation"));
         }
 
         [Fact]
@@ -105,13 +97,13 @@ namespace NorviTo.Tests
         {
             using (var app = LoggedInAt("10 10"))
             {
-                string step1 = Run(app, "menu menuAddStation");
+                string step1 = app.Run("menu menuAddStation");
                 Assert.Contains("noDataIndicator TextView \"No places found nearby.\"", step1);
                 Assert.DoesNotContain("toast:", step1.Split("NearbySeachResults")[1]);
             }
 
             using var noFix = LoggedInAt(null);
-            string screen = Run(noFix, "menu menuAddStation");
+            string screen = noFix.Run("menu menuAddStation");
             Assert.Contains("noDataIndicator TextView \"No places found nearby.\"", screen);
             Assert.Contains("toast: Unable to determine current location", screen);
         }
