@@ -27,6 +27,8 @@ namespace NorviTo.Droid
 
         public void OnResume()
         {
+            _locationManager.RequestLocationUpdates(LocationManager.GpsProvider, 0, 0, this);
+            _locationManager.RequestLocationUpdates(LocationManager.NetworkProvider, 0, 0, this);
         }
 
         public void OnPause()
@@ -98,6 +100,7 @@ namespace NorviTo.Droid
         public void OnProviderEnabled(string provider)
         {
             Log.Debug("AndroidLocationManager", "Provider Enabled: " + provider);
+            ProviderEnabled?.Invoke(this, EventArgs.Empty);
         }
 
         public void OnStatusChanged(string provider, Availability status, Android.OS.Bundle extras)

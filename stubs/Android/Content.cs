@@ -134,6 +134,14 @@ namespace Android.Content
         internal Type Type { get; }
     }
 
+    /// <summary>Thrown when no activity on the device handles an intent.</summary>
+    public class ActivityNotFoundException : Exception
+    {
+        public ActivityNotFoundException(string message) : base(message)
+        {
+        }
+    }
+
     public abstract class BroadcastReceiver : Java.Lang.Object
     {
         public abstract void OnReceive(Context context, Intent intent);

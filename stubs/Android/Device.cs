@@ -59,6 +59,11 @@ namespace Android.Host
 
         public Activity Top => Stack.LastOrDefault();
 
+        /// <summary>What the other apps on the device handle: a URI scheme or an intent action.</summary>
+        public HashSet<string> OutsideApps { get; } = new HashSet<string> { "geo", Android.Provider.Settings.ActionLocationSourceSettings };
+        /// <summary>The intent of another app's screen in front of the app, until back.</summary>
+        public Intent Outside { get; private set; }
+
         /// <param name="appType">The app's Application class.</param>
         /// <param name="appRoot">The folder that holds Resources/, Assets/ and Properties/AndroidManifest.xml.</param>
         /// <param name="dataDir">The app's data folder (shared_prefs/, Documents/).</param>
@@ -134,7 +139,16 @@ namespace Android.Host
             var type = intent.ComponentType;
             if (type == null)
             {
+                if (!OutsideApps.Contains(intent.Data?.ToString().Split(':')[0] ?? intent.Action))
+                {
+                    throw new ActivityNotFoundException("No Activity found to handle " + intent);
+                }
                 Events.Add($"opened outside the app: {intent}");
+                Looper.Post(() =>
+                {
+                    Outside = intent;
+                    Top?.PerformPause();
+                });
                 return;
             }
             Looper.Post(() =>
@@ -159,6 +173,13 @@ namespace Android.Host
                 }
                 caller?.PerformStop();
             });
+        }
+
+        /// <summary>Back from the outside app's screen to the app.</summary>
+        internal void ReturnFromOutside()
+        {
+            Outside = null;
+            Top?.PerformResume();
         }
 
         internal void Finish(Activity activity)

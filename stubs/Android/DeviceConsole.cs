@@ -241,6 +241,11 @@ host:   boot  jobs  alarms  location <lat> <lng>  providers on|off  network wifi
                 _device.AnswerPermission("", false);
                 return;
             }
+            if (_device.Outside != null)
+            {
+                _device.ReturnFromOutside();
+                return;
+            }
             var dialog = Top.Dialogs.LastOrDefault();
             if (dialog != null)
             {
@@ -274,7 +279,11 @@ host:   boot  jobs  alarms  location <lat> <lng>  providers on|off  network wifi
             _device.Looper.Run(() =>
             {
                 var top = _device.Top;
-                if (top == null)
+                if (_device.Outside != null)
+                {
+                    s.AppendLine($"=== (outside the app: {_device.Outside}; back returns) ===");
+                }
+                else if (top == null)
                 {
                     s.AppendLine("=== (home screen: no activity of the app is open) ===");
                 }

@@ -151,7 +151,13 @@ namespace Android.Locations
 
         public Location GetLastKnownLocation(string provider) => Device.Current.ProvidersEnabled ? Device.Current.LastLocation : null;
 
-        public void RequestLocationUpdates(string provider, long minTime, float minDistance, ILocationListener listener) => _listeners.Add(listener);
+        public void RequestLocationUpdates(string provider, long minTime, float minDistance, ILocationListener listener)
+        {
+            if (!_listeners.Contains(listener))
+            {
+                _listeners.Add(listener);
+            }
+        }
 
         public void RemoveUpdates(ILocationListener listener) => _listeners.Remove(listener);
 
