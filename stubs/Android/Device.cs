@@ -154,6 +154,7 @@ namespace Android.Host
             Looper.Post(() =>
             {
                 var caller = Top;
+                Outside = null;
                 var activity = (Activity)Activator.CreateInstance(type);
                 activity.Intent = intent;
                 activity.ResultTo = requestCode >= 0 ? from as Activity : null;
