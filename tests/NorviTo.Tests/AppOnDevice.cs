@@ -33,7 +33,7 @@ namespace NorviTo.Tests
         /// <summary>Runs the console commands in turn and returns the last screen.</summary>
         public string Run(params string[] commands)
         {
-            return commands.Select(Console.Execute).LastOrDefault() ?? Console.Screen();
+            return commands.Select(Console.Execute).ToList().LastOrDefault() ?? Console.Screen();
         }
 
         public void Dispose()

@@ -139,6 +139,22 @@ namespace NorviTo.Droid.Activities
 		{
 			base.OnResume();
 		}
+
+		/// <summary>
+		/// A login started by the Edit button echoes back "EditStation" and the station id, and the
+		/// edit goes on.
+		/// </summary>
+		protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
+		{
+			base.OnActivityResult(requestCode, resultCode, data);
+
+			if (requestCode == LOGIN_REQUEST && resultCode == Result.Ok && data != null && data.GetStringExtra("PostLoginAction") == "EditStation")
+			{
+				var intent = new Intent(this, typeof(StationPriceUpdateActivity));
+				intent.PutExtra("Station.LocalId", data.GetIntExtra("Station.LocalId", 0));
+				this.StartActivityForResult(intent, STATION_UPDATE_REQUEST);
+			}
+		}
 			
 
 		public async void logList_ItemClick(object sender, AdapterView.ItemClickEventArgs e)
