@@ -201,8 +201,9 @@ host:   boot  jobs  alarms  location <lat> <lng>  providers on|off  network wifi
             {
                 throw new ArgumentException($"'{target}' has no items");
             }
-            int position = int.TryParse(choice, out var i) ? i : Enumerable.Range(0, adapter.Count)
-                .First(p => Shown(adapter.GetView(p, null, (ViewGroup)view)).OfType<TextView>().Any(t => t.Text.Contains(choice, StringComparison.OrdinalIgnoreCase)));
+            int position = int.TryParse(choice, out var i) ? i : Enumerable.Range(0, adapter.Count).Cast<int?>()
+                .FirstOrDefault(p => Shown(adapter.GetView(p.Value, null, (ViewGroup)view)).OfType<TextView>().Any(t => t.Text.Contains(choice, StringComparison.OrdinalIgnoreCase)))
+                ?? throw new ArgumentException($"'{target}' has no item '{choice}'");
             if (view is Spinner spinner)
             {
                 spinner.SetSelection(position);
