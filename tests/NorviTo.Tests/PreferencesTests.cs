@@ -21,22 +21,16 @@ namespace NorviTo.Tests
             _server = server;
         }
 
-        /// <summary>Runs every command in turn (AppOnDevice.Run's LastOrDefault runs only the last one).</summary>
-        private static string Run(AppOnDevice app, params string[] commands)
-        {
-            return commands.Select(app.Console.Execute).ToList().Last();
-        }
-
         private static string Login(AppOnDevice app, string username)
         {
-            return Run(app, "menu menuLogin", "type usernameEntry " + username, "type passwordEntry norvito123", "tap loginButton");
+            return app.Run("menu menuLogin", "type usernameEntry " + username, "type passwordEntry norvito123", "tap loginButton");
         }
 
         [Fact]
         public void Preferences_EachSettingChangesWhatTheAppReads()
         {
             using var app = new AppOnDevice();
-            Run(app, "dialog OK", "menu menuPreferences", "tap updatesOverWifiOnly", "tap settingsEnableNotifications",
+            app.Run("dialog OK", "menu menuPreferences", "tap updatesOverWifiOnly", "tap settingsEnableNotifications",
                 "select logRetentionDays 0", "select nearbyRadius 0", "select stationListScope 0", "select clipboardOptions 2",
                 "tap settingsEnableRealtimeCrashReporting", "back");
 
@@ -46,7 +40,7 @@ namespace NorviTo.Tests
             Assert.False(settings.EnableRealtimeCrashReporting);
             Assert.Equal((7, 5, 1, 3), (settings.LogRetentionDays, settings.NearbyRadius, settings.StationListScope, settings.ClipboardOptions));
 
-            var list = Run(app, "location 53.47 -2.215", "menu menuStationLists", "grant location");
+            var list = app.Run("location 53.47 -2.215", "menu menuStationLists", "grant location");
             Assert.Contains("=== Stations within 5 miles", list);
             Assert.Contains("Ardwick Autogas", list);
             Assert.DoesNotContain("Stretford Service Station", list);
@@ -57,7 +51,7 @@ namespace NorviTo.Tests
         public void About_ShowsTheManifestVersionAndTheLinks()
         {
             using var app = new AppOnDevice();
-            var about = Run(app, "dialog OK", "menu menuAbout");
+            var about = app.Run("dialog OK", "menu menuAbout");
 
             Assert.Contains($"aboutVersion TextView \"v{app.Device.Resources.VersionName}\"", about);
             Assert.Matches("github TextView \"http.+\" \\(links\\)", about);
@@ -68,11 +62,11 @@ namespace NorviTo.Tests
         public void Debug_StartsTheUpdate_CountsTheStations_FetchesStation2135()
         {
             using var app = new AppOnDevice();
-            Run(app, "dialog OK");
+            app.Run("dialog OK");
             Login(app, "devtester@mail.example");
-            Run(app, "menu menuPreferences", "tap EnableDevOptions", "back");
+            app.Run("menu menuPreferences", "tap EnableDevOptions", "back");
 
-            var fetch = Run(app, "menu menuDebug", "tap fetchStationsButton");
+            var fetch = app.Run("menu menuDebug", "tap fetchStationsButton");
             Assert.Contains("progressBar1 ProgressBar (busy)", fetch);
             Assert.Contains("updateMessageTextView TextView \"Downloading Stations....\"", fetch);
             Assert.Contains("service started: StationUpdateService", fetch);
@@ -85,8 +79,8 @@ namespace NorviTo.Tests
                 connection.Execute("UPDATE Station SET _id = ? WHERE RemoteId = ?", 2135, 1);
             }
             Assert.True(count > 0);
-            Assert.Contains($"stationCountTextView TextView \"{count}\"", Run(app, "tap refreshStationCountButton"));
-            Assert.Contains("stationNameTextView TextView \"Ardwick Autogas\"", Run(app, "tap fetchStationButton"));
+            Assert.Contains($"stationCountTextView TextView \"{count}\"", app.Run("tap refreshStationCountButton"));
+            Assert.Contains("stationNameTextView TextView \"Ardwick Autogas\"", app.Run("tap fetchStationButton"));
             Assert.Empty(app.Device.Crashes);
         }
 
@@ -104,19 +98,19 @@ namespace NorviTo.Tests
                 Assert.Contains("Version 99.0.0 of NorviTo", first);
 
                 // Relaunched the same day: neither dialog.
-                var again = Run(app, "dialog OK", "dialog OK", "back", "launch");
+                var again = app.Run("dialog OK", "dialog OK", "back", "launch");
                 Assert.DoesNotContain("--- dialog", again);
 
                 // A day later the newer version is announced again, an older one never.
                 var settings = TinyIoCContainer.Current.Resolve<ISettings>();
                 settings.LastVersionCheck -= 86400000L;
-                var nextDay = Run(app, "back", "launch");
+                var nextDay = app.Run("back", "launch");
                 Assert.Contains("Version 99.0.0 of NorviTo", nextDay);
                 Assert.DoesNotContain("Welcome", nextDay);
 
                 File.WriteAllText(versionFile, published);
                 settings.LastVersionCheck -= 86400000L;
-                Assert.DoesNotContain("--- dialog", Run(app, "dialog OK", "back", "launch"));
+                Assert.DoesNotContain("--- dialog", app.Run("dialog OK", "back", "launch"));
             }
             finally
             {
@@ -134,12 +128,12 @@ namespace NorviTo.Tests
             {
                 using var app = new AppOnDevice(sdk);
                 Func<int> scheduled = () => sdk < 24 ? app.Device.Alarms.Count : app.Device.Jobs.Count;
-                Run(app, "dialog OK", "menu menuPreferences");
+                app.Run("dialog OK", "menu menuPreferences");
                 Assert.Equal(1, scheduled());
 
-                Run(app, "tap settingsEnableBackgroundUpdates");
+                app.Run("tap settingsEnableBackgroundUpdates");
                 Assert.Equal(0, scheduled());
-                Run(app, "tap settingsEnableBackgroundUpdates");
+                app.Run("tap settingsEnableBackgroundUpdates");
                 Assert.Equal(1, scheduled());
             }
         }
@@ -152,15 +146,15 @@ namespace NorviTo.Tests
         public void DeveloperOptions_OnlyForTheDeveloperAccount_ToggleDebugInTheMapMenu()
         {
             using var app = new AppOnDevice();
-            Assert.DoesNotContain("EnableDevOptions", Run(app, "dialog OK", "menu menuPreferences", "back"));
+            Assert.DoesNotContain("EnableDevOptions", app.Run("dialog OK", "menu menuPreferences", "back"));
             Login(app, "tester@mail.example");
-            Assert.DoesNotContain("EnableDevOptions", Run(app, "menu menuPreferences", "back", "menu menuLogin"));
+            Assert.DoesNotContain("EnableDevOptions", app.Run("menu menuPreferences", "back", "menu menuLogin"));
 
             Login(app, "devtester@mail.example");
-            Assert.Contains("EnableDevOptions: Enable Developer Options [ ]", Run(app, "menu menuPreferences"));
-            Assert.Contains("menuDebug \"Debug\"", Run(app, "tap EnableDevOptions", "back"));
-            Assert.Contains("menuDebug \"Debug\"", Run(app, "menu menuPreferences", "back"));
-            Assert.DoesNotContain("menuDebug", Run(app, "menu menuPreferences", "tap EnableDevOptions", "back"));
+            Assert.Contains("EnableDevOptions: Enable Developer Options [ ]", app.Run("menu menuPreferences"));
+            Assert.Contains("menuDebug \"Debug\"", app.Run("tap EnableDevOptions", "back"));
+            Assert.Contains("menuDebug \"Debug\"", app.Run("menu menuPreferences", "back"));
+            Assert.DoesNotContain("menuDebug", app.Run("menu menuPreferences", "tap EnableDevOptions", "back"));
             Assert.Empty(app.Device.Crashes);
         }
     }
