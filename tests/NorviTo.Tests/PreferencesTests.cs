@@ -71,6 +71,7 @@ namespace NorviTo.Tests
             Assert.Contains("updateMessageTextView TextView \"Downloading Stations....\"", fetch);
             Assert.Contains("service started: StationUpdateService", fetch);
 
+            // The button reads local id 2135, which only a full data set reaches: renumber a station.
             var db = Directory.GetFiles(app.Device.DataDir, "NorviTov2.db3", SearchOption.AllDirectories).Single();
             int count;
             using (var connection = new SQLiteConnection(db))
