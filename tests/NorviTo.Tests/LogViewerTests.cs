@@ -84,6 +84,7 @@ namespace NorviTo.Tests
             Assert.Contains($"dialog_date TextView \"Last Updated: {s.LastUpdated:dd/MM/yyyy}\"", screen);
             Assert.DoesNotContain("dialog_confirmButton", screen);
             Assert.Contains($"opened outside the app: android.intent.action.VIEW geo:0,0?q={s.PostCode}", app.Run("tap dialog_navigateButton"));
+            app.Run("back");
 
             Assert.Contains("dialog_price TextView \"Station Closed\" (red)", app.Run("select logList reduced"));
             app.Run("tap closeDialog");
