@@ -41,6 +41,7 @@ namespace NorviTo.Droid
 			public const int not_found = 0x7f020014;
 			public const int pin = 0x7f020015;
 			public const int user = 0x7f020016;
+			public const int marker_grey = 0x7f020017;
 		}
 
 		public partial class Layout
@@ -279,6 +280,7 @@ namespace NorviTo.Droid
 			public const int usernameEntry = 0x7f09004a;
 			public const int website = 0x7f09004b;
 			public const int wizardPager = 0x7f09004c;
+			public const int map = 0x7f09004d;
 		}
 	}
 }

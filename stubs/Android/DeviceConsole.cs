@@ -8,6 +8,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Android.App;
+using Android.Gms.Maps;
+using Android.Gms.Maps.Model;
 using Android.Preferences;
 using Android.Support.V4.View;
 using Android.Views;
@@ -22,6 +24,7 @@ namespace Android.Host
         pick <id> <value>         turn <id> up|down        menu <id|title>
         dialog <button text|positive|negative|neutral>     back      notification <id>
         launch (the app's icon)
+map:    zoom <level>  move <lat> <lng>  info <marker n|title> (taps its info window)  longpress <lat> <lng>
 host:   boot  jobs  alarms  location <lat> <lng>  providers on|off  network wifi|mobile|none
         grant|deny <permission word>  sdk <n>  log [lines]  screen  help  quit
 (n counts matches from 0, e.g. the button in list row n)";
@@ -65,6 +68,7 @@ host:   boot  jobs  alarms  location <lat> <lng>  providers on|off  network wifi
             }
             string Arg(int i) => words.Length > i ? words[i] : throw new ArgumentException("missing argument; try help");
             string Rest(int i) => string.Join(" ", words.Skip(i));
+            double Num(int i) => double.Parse(Arg(i), CultureInfo.InvariantCulture);
             try
             {
                 switch (words[0])
@@ -85,6 +89,10 @@ host:   boot  jobs  alarms  location <lat> <lng>  providers on|off  network wifi
                     case "dialog": OnUi(() => DialogButton(Rest(1))); break;
                     case "back": OnUi(Back); break;
                     case "notification": OnUi(() => OpenNotification(int.Parse(Arg(1)))); break;
+                    case "zoom": OnUi(() => Map().Move(null, (float)Num(1))); break;
+                    case "move": OnUi(() => Map().Move(new LatLng(Num(1), Num(2)), null)); break;
+                    case "info": OnUi(() => Map().TapInfoWindow(Rest(1))); break;
+                    case "longpress": OnUi(() => Map().LongPress(new LatLng(Num(1), Num(2)))); break;
                     case "boot": _device.BootCompleted(); break;
                     case "launch": _device.Launch(); break;
                     case "jobs": _device.RunJobs(); break;
@@ -113,6 +121,8 @@ host:   boot  jobs  alarms  location <lat> <lng>  providers on|off  network wifi
         void OnUi(Action action) => _device.Looper.Run(action);
 
         Activity Top => _device.Top ?? throw new ArgumentException("no activity is open");
+
+        GoogleMap Map() => Visible().OfType<MapView>().FirstOrDefault()?.Map ?? throw new ArgumentException("no map on the screen");
 
         #region Finding views
 
