@@ -127,7 +127,7 @@ namespace NorviTo.Droid.Activities
 
         /// <summary>
         /// The camera starts where it was left, or on the station passed in; the markers are drawn
-        /// each time it settles.
+        /// once the thresholds are refreshed, then each time the camera settles.
         /// </summary>
         public async void OnMapReady(GoogleMap googleMap)
         {
@@ -135,18 +135,18 @@ namespace NorviTo.Droid.Activities
             _map.InfoWindowClick += Map_InfoWindowClick;
             _map.MapLongClick += Map_MapLongClick;
 
-            await RefreshThresholds();
-
             var position = _settings.LastKnownMapPosition;
-            var camera = CameraUpdateFactory.NewLatLngZoom(new LatLng(position.Latitude, position.Longitude), position.ZoomLevel);
+            _map.MoveCamera(CameraUpdateFactory.NewLatLngZoom(new LatLng(position.Latitude, position.Longitude), position.ZoomLevel));
+
             var station = _showStationId != 0 ? await _stationManager.GetStationAsync(_showStationId) : null;
             if (station != null)
             {
-                camera = CameraUpdateFactory.NewLatLngZoom(new LatLng(station.Latitude, station.Longitude), STATION_ZOOM);
+                _map.MoveCamera(CameraUpdateFactory.NewLatLngZoom(new LatLng(station.Latitude, station.Longitude), STATION_ZOOM));
             }
 
+            await RefreshThresholds();
             _map.CameraIdle += async (s, e) => await DrawStations();
-            _map.MoveCamera(camera);
+            await DrawStations();
         }
 
         protected override void OnResume()
