@@ -80,7 +80,7 @@ namespace NorviTo.Droid
             {
                 if (!CrossConnectivity.Current.IsConnected)
                 {
-                    var noConnectionEntry = new Log() { Message = $"Scheduled Station Update Aborted - No Connection." };
+                    var noConnectionEntry = new Log() { Message = $"Scheduled Station Update Aborted - No Connection.", LogDate = DateTime.Now };
                     await _repo.AddLogAsync(noConnectionEntry);
                 }
                 else
@@ -131,7 +131,7 @@ namespace NorviTo.Droid
                 }
                 else
                 {
-                    var webserviceUnavailableEntry = new Log() { Message = $"Scheduled Station Update Aborted - NorviTo Webservice Inaccessible" };
+                    var webserviceUnavailableEntry = new Log() { Message = $"Scheduled Station Update Aborted - NorviTo Webservice Inaccessible", LogDate = DateTime.Now };
                     await _repo.AddLogAsync(webserviceUnavailableEntry);
                 }
 

@@ -109,6 +109,7 @@ namespace NorviTo.Droid.Services
                     // The log write is started without awaiting, so OnStartCommand returns
                     // straight away.
                     Task.Run(async () => await _logger.AddLogAsync(noWifiLog));
+                    StopSelf();
 
                 }
                 else {
@@ -120,6 +121,7 @@ namespace NorviTo.Droid.Services
             else {
                 var rescheduleLog = new Log {
                     Message = $"Scheduled Station Update Aborted - No Connection",
+                    LogDate = DateTime.Now
                 };
                 Task.Run(async () => await _repo.AddLogAsync(rescheduleLog));
 
@@ -164,6 +166,7 @@ namespace NorviTo.Droid.Services
                 else {
                     var rescheduleLog = new Log {
                         Message = $"Scheduled Station Update Aborted - Unable to connect to webservice",
+                        LogDate = DateTime.Now
                     };
 
                     await _repo.AddLogAsync(rescheduleLog);
