@@ -37,14 +37,14 @@ namespace NorviTo.Tests
             public override void OnReceive(Context context, Intent intent) => Results.Add(intent.GetBooleanExtra("UpdateCompletedSuccessfully", false));
         }
 
-        /// <summary>Runs the command with the server's stations edited, then puts the data file back.</summary>
-        private string WithServerStations(Action<List<StationRecord>> edit, AppOnDevice app, string command)
+        /// <summary>Runs the commands with the server's stations edited, then puts the data file back.</summary>
+        private string WithServerStations(Action<List<StationRecord>> edit, AppOnDevice app, params string[] commands)
         {
             string file = Path.Combine(_server.DataFolder, "stations.json"), seed = File.ReadAllText(file);
             var stations = DataFile.Read<List<StationRecord>>(_server.DataFolder, "stations.json");
             edit(stations.Where(s => !s.Deleted).ToList());
             DataFile.Write(_server.DataFolder, "stations.json", stations);
-            try { return app.Run(command); }
+            try { return app.Run(commands); }
             finally { File.WriteAllText(file, seed); }
         }
 
@@ -61,8 +61,7 @@ namespace NorviTo.Tests
             var receiver = new Receiver();
             app.Device.App.RegisterReceiver(receiver, new IntentFilter("com.dalletor.norvito.SERVICE_COMPLETED"));
             StationRecord deleted = null;
-            app.Run("dialog OK");
-            WithServerStations(s => { s[0].Price += 2; s[0].LastUpdated = s[0].LastUpdated.AddHours(1); s[1].Price -= 2; s[1].LastUpdated = s[1].LastUpdated.AddHours(1); (deleted = s[2]).Deleted = true; }, app, "menu menuRefresh");
+            WithServerStations(s => { s[0].Price += 2; s[0].LastUpdated = s[0].LastUpdated.AddHours(1); s[1].Price -= 2; s[1].LastUpdated = s[1].LastUpdated.AddHours(1); (deleted = s[2]).Deleted = true; }, app, "dialog OK", "menu menuRefresh");
             Assert.Contains("Station Update Complete: 0 Added, 2 Updated, 1 Deleted (opens StationMapActivity > LogActivity)", Notes(app));
             Assert.Contains(Logs, l => l.Message == "Station Update Complete: 0 Added, 2 Updated, 1 Deleted");
             Assert.Equal(new[] { LogType.StationDeleted, LogType.PriceIncreased, LogType.PriceDecreased }.OrderBy(t => t), Logs.Where(l => l.LogTypeId >= (int)LogType.StationAdded).Select(l => (LogType)l.LogTypeId).OrderBy(t => t));
@@ -84,12 +83,10 @@ namespace NorviTo.Tests
             Assert.Single(Logs, l => l.LogTypeId == (int)LogType.PriceDecreased);
 
             Settings.UpdatesOverWifiOnly = true;
-            app.Run("network mobile");
-            app.Run("jobs");
+            app.Run("network mobile", "jobs");
             Assert.Contains(Logs, l => l.Message == "Scheduled Station Update Aborted - Not Connected to Wifi");
             app.Device.Jobs.Clear();
-            app.Run("boot");
-            Assert.Contains("job 1001: waiting for its network (Unmetered)", app.Run("jobs"));
+            Assert.Contains("job 1001: waiting for its network (Unmetered)", app.Run("boot", "jobs"));
         }
 
         [Fact]
@@ -115,13 +112,9 @@ namespace NorviTo.Tests
         {
             using var app = new AppOnDevice();
             Settings.UpdatesOverWifiOnly = true;
-            app.Run("dialog OK");
-            app.Run("network mobile");
-            Assert.Contains("event: service stopped", app.Run("menu menuRefresh"));
+            Assert.Contains("event: service stopped", app.Run("dialog OK", "network mobile", "menu menuRefresh"));
             Assert.Contains(Logs, l => l.Message == "Scheduled Station Update Aborted - Not Connected to Wifi" && l.LogTypeId == (int)LogType.Warning);
-            app.Run("network none");
-            app.Run("menu menuRefresh");
-            app.Run("network wifi");
+            app.Run("network none", "menu menuRefresh", "network wifi");
             Assert.Contains(Logs, l => l.Message == "Scheduled Station Update Aborted - No Connection");
 
             Repo.AddLogAsync(new Log { Message = "old", LogDate = DateTime.Now.AddDays(-31) }).Wait();
