@@ -201,8 +201,9 @@ host:   boot  jobs  alarms  location <lat> <lng>  providers on|off  network wifi
             {
                 throw new ArgumentException($"'{target}' has no items");
             }
-            int position = int.TryParse(choice, out var i) ? i : Enumerable.Range(0, adapter.Count)
-                .First(p => Shown(adapter.GetView(p, null, (ViewGroup)view)).OfType<TextView>().Any(t => t.Text.Contains(choice, StringComparison.OrdinalIgnoreCase)));
+            int position = int.TryParse(choice, out var i) ? i : Enumerable.Range(0, adapter.Count).Cast<int?>()
+                .FirstOrDefault(p => Shown(adapter.GetView(p.Value, null, (ViewGroup)view)).OfType<TextView>().Any(t => t.Text.Contains(choice, StringComparison.OrdinalIgnoreCase)))
+                ?? throw new ArgumentException($"'{target}' has no item '{choice}'");
             if (view is Spinner spinner)
             {
                 spinner.SetSelection(position);
@@ -241,6 +242,11 @@ host:   boot  jobs  alarms  location <lat> <lng>  providers on|off  network wifi
                 _device.AnswerPermission("", false);
                 return;
             }
+            if (_device.Outside != null)
+            {
+                _device.ReturnFromOutside();
+                return;
+            }
             var dialog = Top.Dialogs.LastOrDefault();
             if (dialog != null)
             {
@@ -274,7 +280,11 @@ host:   boot  jobs  alarms  location <lat> <lng>  providers on|off  network wifi
             _device.Looper.Run(() =>
             {
                 var top = _device.Top;
-                if (top == null)
+                if (_device.Outside != null)
+                {
+                    s.AppendLine($"=== (outside the app: {_device.Outside}; back returns) ===");
+                }
+                else if (top == null)
                 {
                     s.AppendLine("=== (home screen: no activity of the app is open) ===");
                 }
