@@ -13,14 +13,12 @@ namespace NorviTo.Shared.ViewModels
     public class StationListViewModel : BaseViewModel
     {
         private INorviToRepository _repo;
-        private INorviToLocationManager _locationManager;
 
         public DeviceLocation Location { get; set; }
 
         public StationListViewModel(INorviToRepository repo, ISettings settings, INorviToLocationManager locationManager) : base(settings)
         {
             _repo = repo;
-            _locationManager = locationManager;
         }
 
         /// <summary>
