@@ -30,7 +30,7 @@ namespace NorviTo.Tests
             return name;
         }
 
-        /// <summary>AppOnDevice.Run executes only the last command of several (Select, then LastOrDefault).</summary>
+        /// <summary>The line of list row n on the screen.</summary>
         static string Row(string screen, int n)
         {
             return screen.Split('\n').Single(l => l.Contains("[" + n + "] description"));
@@ -89,7 +89,7 @@ namespace NorviTo.Tests
         {
             using var app = new AppOnDevice();
             var name = NewMember();
-            app.Run("dialog OK", "menu menuLogin", "network none");
+            app.Run("dialog OK", "menu menuLogin", "network none", "tap registerButton");
             Assert.Contains("toast: Unable to access Internet, please try again later.", Login(app, name, "norvito123"));
 
             app.Run("network wifi");
@@ -146,6 +146,8 @@ namespace NorviTo.Tests
                 var screen = app.Run("tap editButton 2", "turn np_PriceDecimal down", "tap btnUpdatePrice");
                 Assert.Contains("toast: Station Price Update Failed - Please Try Again", screen);
                 Assert.Equal(Row(list, 2), Row(app.Run("back"), 2));
+                // The map shows the reported price when it comes back.
+                Assert.Contains(Regex.Match(first, "description TextView \"([^\"]*)\"").Groups[1].Value + " \"50.1\"", app.Run("back"));
                 Assert.Empty(app.Device.Crashes);
             }
             finally

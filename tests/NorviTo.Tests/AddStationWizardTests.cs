@@ -1,4 +1,6 @@
 using System.IO;
+using NorviTo.Shared.Interfaces;
+using TinyIoC;
 using Xunit;
 
 namespace NorviTo.Tests
@@ -90,6 +92,15 @@ namespace NorviTo.Tests
             app.Run("type txtStationName Ardwick Forecourt", "pick np_PriceDecimal 0", "pick np_PriceTens 0");
             Assert.Contains("toast: You have not specified a valid price", app.Run("tap btnAddStation"));
             Assert.Contains("toast: You must specified a Name and Address/Road", app.Run("pick np_PriceDecimal 1", "type txtAddress", "tap btnAddStation"));
+
+            // A session that the server no longer knows: the add is refused and both buttons come back.
+            var settings = TinyIoCContainer.Current.Resolve<ISettings>();
+            var user = settings.LoggedInUser;
+            user.SessionToken = "expired";
+            settings.LoggedInUser = user;
+            string refused = app.Run("type txtAddress Hyde Road", "select spnCarriageway 1", "tap btnAddStation");
+            Assert.Contains("toast: Failed to Add New Station", refused);
+            Assert.DoesNotContain("(disabled)", refused);
         }
 
         [Fact]

@@ -120,7 +120,8 @@ namespace NorviTo.Tests
         }
 
         /// <summary>
-        /// Background updates off cancels the job (the alarm below Android 7.0); on schedules it again.
+        /// Background updates off cancels the job (the alarm below Android 7.0), and from 7.0 the
+        /// first load sets no alarm beside the job; on schedules it again.
         /// </summary>
         [Fact]
         public void BackgroundUpdatesToggle_CancelsAndSchedulesTheJobOrAlarm()
@@ -133,7 +134,7 @@ namespace NorviTo.Tests
                 Assert.Equal(1, scheduled());
 
                 app.Run("tap settingsEnableBackgroundUpdates");
-                Assert.Equal(0, scheduled());
+                Assert.Equal(0, app.Device.Alarms.Count + app.Device.Jobs.Count);
                 app.Run("tap settingsEnableBackgroundUpdates");
                 Assert.Equal(1, scheduled());
             }

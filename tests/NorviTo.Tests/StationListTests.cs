@@ -19,9 +19,6 @@ namespace NorviTo.Tests
         {
         }
 
-        // AppOnDevice.Run's Select().LastOrDefault() runs only the last command of an array.
-        static string Run(AppOnDevice app, params string[] commands) => commands.Select(app.Console.Execute).ToList().Last();
-
         static string[] Names(string screen) => Regex.Matches(screen, @"description TextView ""([^""]*)""").Select(m => m.Groups[1].Value).ToArray();
 
         static decimal[] Prices(string screen) => Regex.Matches(screen, @"price TextView ""([\d.]+)""").Select(m => decimal.Parse(m.Groups[1].Value)).ToArray();
@@ -30,18 +27,18 @@ namespace NorviTo.Tests
         public void NearbyListShowsTheStationsWithinTheRadiusOfTheDevice()
         {
             using var app = new AppOnDevice();
-            var screen = Run(app, "dialog OK", "location 53.48 -2.24", "menu menuStationLists", "grant location");
+            var screen = app.Run("dialog OK", "location 53.48 -2.24", "menu menuStationLists", "grant location");
             Assert.StartsWith("=== Stations within 15 miles [StationListActivity]", screen);
             Assert.Contains("Ardwick Autogas", Names(screen));
             Assert.DoesNotContain("Beeston Autogas", Names(screen));
 
             // The one-time radius hint leads to the setting.
             Assert.Contains("The radius of the nearby list can be changed in Preferences.", screen);
-            screen = Run(app, "dialog Show Me", "select nearbyRadius 50 miles", "back");
+            screen = app.Run("dialog Show Me", "select nearbyRadius 50 miles", "back");
             Assert.StartsWith("=== Stations within 50 miles", screen);
             Assert.Contains("Beeston Autogas", Names(screen));
             Assert.DoesNotContain("Park Royal Fuels", Names(screen));
-            Assert.DoesNotContain("Did you know?", Run(app, "menu menuListStationsNearby"));
+            Assert.DoesNotContain("Did you know?", app.Run("menu menuListStationsNearby"));
             Assert.Empty(app.Device.Crashes);
         }
 
@@ -49,23 +46,23 @@ namespace NorviTo.Tests
         public void RankedListsFollowTheScopeSetting()
         {
             using var app = new AppOnDevice();
-            var screen = Run(app, "dialog OK", "menu menuStationLists", "deny location", "dialog OK", "menu menuListStationsConfirmedByMe");
+            var screen = app.Run("dialog OK", "menu menuStationLists", "deny location", "dialog OK", "menu menuListStationsConfirmedByMe");
             Assert.StartsWith("=== Cheapest Stations [", screen);
             Assert.Contains("Station Lille Sud", Names(screen));
             Assert.Equal(Prices(screen).OrderBy(p => p), Prices(screen));
 
-            screen = Run(app, "dialog Show Me", "select stationListScope UK stations", "back");
+            screen = app.Run("dialog Show Me", "select stationListScope UK stations", "back");
             Assert.StartsWith("=== Cheapest UK Stations [", screen);
             Assert.Contains("Park Royal Fuels", Names(screen));
             Assert.DoesNotContain("Station Lille Sud", Names(screen));
 
-            screen = Run(app, "menu menuListStationsReportedByMe");
+            screen = app.Run("menu menuListStationsReportedByMe");
             Assert.StartsWith("=== Most Expensive UK Stations [", screen);
             Assert.Equal(Prices(screen).OrderByDescending(p => p), Prices(screen));
             Assert.DoesNotContain("Did you know?", screen);
 
             app.Device.Looper.Run(() => app.Device.Top.StartActivity(new Intent(app.Device.Top, typeof(PreferencesActivity))));
-            screen = Run(app, "select stationListScope Stations outside the UK", "back");
+            screen = app.Run("select stationListScope Stations outside the UK", "back");
             Assert.StartsWith("=== Most Expensive Stations outside the UK [", screen);
             Assert.Equal(new[] { "Station Lille Sud", "Tankstation Haarlemmerweg" }, Names(screen).OrderBy(n => n));
             Assert.Empty(app.Device.Crashes);
@@ -75,22 +72,22 @@ namespace NorviTo.Tests
         public async Task EachRowEditsShowsDirectionsAndShowsOnTheMap()
         {
             using var app = new AppOnDevice();
-            var screen = Run(app, "dialog OK", "menu menuStationLists", "grant location", "dialog OK", "menu menuListStationsConfirmedByMe", "dialog OK");
+            var screen = app.Run("dialog OK", "menu menuStationLists", "grant location", "dialog OK", "menu menuListStationsConfirmedByMe", "dialog OK");
             Assert.DoesNotContain("editButton", screen);
 
-            screen = Run(app, "back", "menu menuLogin", "type usernameEntry tester@mail.example", "type passwordEntry norvito123",
+            screen = app.Run("back", "menu menuLogin", "type usernameEntry tester@mail.example", "type passwordEntry norvito123",
                 "tap loginButton", "menu menuStationLists", "menu menuListStationsConfirmedByMe");
             var name = Names(screen)[1];
-            Assert.Contains($"stationName TextView \"{name}\"", Run(app, "tap editButton 1"));
-            Assert.StartsWith("=== Update Station Price [StationPriceUpdateActivity]", Run(app, "screen"));
+            Assert.Contains($"stationName TextView \"{name}\"", app.Run("tap editButton 1"));
+            Assert.StartsWith("=== Update Station Price [StationPriceUpdateActivity]", app.Run("screen"));
 
-            screen = Run(app, "back", "tap directionsButton 1");
+            screen = app.Run("back", "tap directionsButton 1");
             Assert.Matches(@"opened outside the app: android\.intent\.action\.VIEW geo:[\d.-]+,[\d.-]+", screen);
-            Run(app, "back");
+            app.Run("back");
             app.Device.OutsideApps.Remove("geo");
-            Assert.Contains("toast: Unable to locate any Navigation app on this device", Run(app, "tap directionsButton 1"));
+            Assert.Contains("toast: Unable to locate any Navigation app on this device", app.Run("tap directionsButton 1"));
 
-            screen = Run(app, "tap mapButton 1");
+            screen = app.Run("tap mapButton 1");
             Assert.StartsWith("=== NorviTo [StationMapActivity]", screen);
             int id = app.Device.Top.Intent.GetIntExtra("Station.LocalId", -1);
             Assert.Equal(name, (await TinyIoCContainer.Current.Resolve<INorviToRepository>().GetStationByIdAsync(id)).Name);
@@ -102,30 +99,30 @@ namespace NorviTo.Tests
         {
             // Refused: a toast; next time the reason first, then the request again.
             var app = new AppOnDevice();
-            var screen = Run(app, "dialog OK", "location 53.48 -2.24", "menu menuStationLists", "dialog OK", "deny location");
+            var screen = app.Run("dialog OK", "location 53.48 -2.24", "menu menuStationLists", "dialog OK", "deny location");
             Assert.Contains("toast: Unable to Display Nearby Stations without Location Permission", screen);
-            screen = Run(app, "menu menuListStationsNearby");
+            screen = app.Run("menu menuListStationsNearby");
             Assert.Contains("--- dialog: Location Permission Required ---", screen);
-            screen = Run(app, "dialog OK", "grant location");
+            screen = app.Run("dialog OK", "grant location");
             Assert.Contains("Ardwick Autogas", Names(screen));
 
             // Location services off: the dialog; turned on, the list; the dialog's OK opens the settings.
-            screen = Run(app, "providers off", "menu menuListStationsNearby");
+            screen = app.Run("providers off", "menu menuListStationsNearby");
             Assert.Contains("--- dialog: Location Services Disabled ---", screen);
-            Assert.Contains("Ardwick Autogas", Names(Run(app, "tap btnCancel", "providers on")));
-            Run(app, "providers off", "menu menuListStationsNearby");
-            Assert.StartsWith("=== (outside the app: android.settings.LOCATION_SOURCE_SETTINGS", Run(app, "tap btnOk"));
-            Assert.Contains("Ardwick Autogas", Names(Run(app, "providers on", "back")));
+            Assert.Contains("Ardwick Autogas", Names(app.Run("tap btnCancel", "providers on")));
+            app.Run("providers off", "menu menuListStationsNearby");
+            Assert.StartsWith("=== (outside the app: android.settings.LOCATION_SOURCE_SETTINGS", app.Run("tap btnOk"));
+            Assert.Contains("Ardwick Autogas", Names(app.Run("providers on", "back")));
 
             // No stations around: the footer's Refresh reloads.
-            screen = Run(app, "location 10 10", "menu menuListStationsNearby");
+            screen = app.Run("location 10 10", "menu menuListStationsNearby");
             Assert.Contains("btnRefresh Button \"Refresh\"", screen);
-            Assert.Contains("Ardwick Autogas", Names(Run(app, "location 53.48 -2.24", "tap btnRefresh")));
+            Assert.Contains("Ardwick Autogas", Names(app.Run("location 53.48 -2.24", "tap btnRefresh")));
 
             // A chosen map point instead of the device location.
             app.Device.Looper.Run(() => app.Device.Top.StartActivity(new Intent(app.Device.Top, typeof(StationListActivity))
                 .PutExtra("latitude", 51.5).PutExtra("longitude", -0.25)));
-            screen = Run(app, "screen");
+            screen = app.Run("screen");
             Assert.StartsWith("=== Stations within 15 miles of the chosen point [", screen);
             Assert.Contains("Park Royal Fuels", Names(screen));
             Assert.DoesNotContain("Ardwick Autogas", Names(screen));
@@ -134,7 +131,7 @@ namespace NorviTo.Tests
 
             // Below Android 6.0 the manifest grants the permission.
             using var old = new AppOnDevice(sdk: 22);
-            screen = Run(old, "dialog OK", "location 53.48 -2.24", "menu menuStationLists");
+            screen = old.Run("dialog OK", "location 53.48 -2.24", "menu menuStationLists");
             Assert.DoesNotContain("permission request", screen);
             Assert.Contains("Ardwick Autogas", Names(screen));
             Assert.Empty(old.Device.Crashes);

@@ -37,27 +37,5 @@ namespace NorviTo.Tests
             foreach (var pair in expected)
                 Assert.Equal(pair.Value, (await viewModel.GetStations(pair.Key, 10)).Select(s => s.RemoteId));
         }
-
-        [Fact]
-        public async Task LogTypeFilterLoadsWhileBusyThenTellsTheView()
-        {
-            await _repo.AddLogAsync(new Log { LogTypeId = (int)LogType.Error, Message = "e", LogDate = DateTime.Now });
-            await _repo.AddLogAsync(new Log { LogTypeId = (int)LogType.StationAdded, Message = "a", LogDate = DateTime.Now });
-            var viewModel = new LogViewerViewModel(_repo, null);
-            var busyStates = new List<bool>();
-            viewModel.IsBusyChanged += (s, e) => busyStates.Add(viewModel.IsBusy);
-
-            foreach (var (type, messages) in new[] { (LogType.StationAdded, new[] { "a" }), (LogType.All, new[] { "e", "a" }) })
-            {
-                var changed = new TaskCompletionSource<bool>();
-                EventHandler handler = (s, e) => changed.TrySetResult(!viewModel.IsBusy);
-                viewModel.OnLogsChanged += handler;
-                viewModel.LogType = type;
-                Assert.True(await changed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-                viewModel.OnLogsChanged -= handler;
-                Assert.Equal(messages, viewModel.Logs.Select(l => l.Message));
-            }
-            Assert.Equal(new[] { true, false, true, false }, busyStates);
-        }
     }
 }

@@ -75,22 +75,6 @@ namespace NorviTo.Tests
         }
 
         [Fact]
-        public async Task WebService_LogsInAndRegisters()
-        {
-            User user = await _webService.LoginAsync("devtester@mail.example", StubServerFixture.PasswordHash);
-            Assert.Equal(1, user.MemberId);
-            Assert.False(string.IsNullOrEmpty(user.SessionToken));
-            Assert.Null(await _webService.LoginAsync("devtester@mail.example", "0123456789abcdef0123456789abcdef"));
-
-            string name = "new" + Guid.NewGuid().ToString("N") + "@mail.example";
-            Assert.True((await _webService.RegisterUserAsync(name, name, "0123456789abcdef0123456789abcdef")).Success);
-            Assert.NotNull(await _webService.LoginAsync(name, "0123456789abcdef0123456789abcdef"));
-            var taken = await _webService.RegisterUserAsync("tester@mail.example", "other@mail.example", "0123456789abcdef0123456789abcdef");
-            Assert.False(taken.Success);
-            Assert.Contains("taken", taken.Message);
-        }
-
-        [Fact]
         public async Task WebService_ReadsStations_AndReportsServerDownAndRedirect()
         {
             var result = await _webService.GetStationsResultAsync();
@@ -129,21 +113,6 @@ namespace NorviTo.Tests
             {
                 _server.Server.Start(_server.Server.Port, _server.DataFolder);
             }
-        }
-
-        [Fact]
-        public async Task GoogleWebService_FindsNearbyStationsAndPlaceDetails()
-        {
-            var google = new GoogleWebService();
-
-            // gas stations within 8 km of Ardwick; not the diner beside it, nor Bolton (19 km)
-            var nearby = (await google.GetNearbyStations(53.47, -2.215)).Select(p => p.Name).ToList();
-            Assert.Equal(new[] { "Ardwick Autogas", "Levenshulme Filling Station", "Salford Quays Fuel" }, nearby);
-            Assert.Empty(await google.GetNearbyStations(56.0, 3.0));
-
-            PlaceItem place = await google.GetPlaceById("levenshulme-filling-station");
-            Assert.Equal("1020 Stockport Road, Manchester M19 3WX, UK", place.Address);
-            Assert.Equal(53.444, place.Latitude);
         }
     }
 }

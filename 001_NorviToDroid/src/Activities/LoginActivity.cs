@@ -84,9 +84,7 @@ namespace NorviTo.Droid.Activities
             }
             else
             {
-                // This disables the login button, not the register button, and nothing in this
-                // class turns it back on except a later login attempt that finds a connection.
-                loginButton.Enabled = false;
+                registerButton.Enabled = false;
                 Toast.MakeText(this, "Unable to access Internet, please try again later.", ToastLength.Long).Show();
             }
         }

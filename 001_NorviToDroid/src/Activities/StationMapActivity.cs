@@ -11,11 +11,9 @@ using Android.OS;
 using Android.Preferences;
 using Android.Views;
 using Android.Widget;
-using Amazon.MobileAnalytics.MobileAnalyticsManager;
 using NorviTo.Droid.Helpers;
 using NorviTo.Droid.Mapping;
 using NorviTo.Droid.Services;
-using NorviTo.Shared.Exceptions;
 using NorviTo.Shared.Interfaces;
 using NorviTo.Shared.Models;
 using NorviTo.Shared.Services;
@@ -55,6 +53,7 @@ namespace NorviTo.Droid.Activities
 
         private GoogleMap _map;
         private int _showStationId;
+        private int _drawCount;
         private readonly Dictionary<string, int> _markerStations = new Dictionary<string, int>();
         private ServiceCompletedReceiver _serviceCompletedReceiver;
 
@@ -155,7 +154,7 @@ namespace NorviTo.Droid.Activities
 
             RegisterReceiver(_serviceCompletedReceiver, new IntentFilter("com.dalletor.norvito.SERVICE_COMPLETED"));
 
-            // Set when a price was reported or a station added from here.
+            // Set when a price was reported or a station added.
             if (_map != null && _settings.MapUpdatePending)
             {
                 _settings.MapUpdatePending = false;
@@ -202,7 +201,13 @@ namespace NorviTo.Droid.Activities
         /// </summary>
         private async Task DrawStations()
         {
+            // A draw that a later one overtook while it awaited the stations leaves the map alone.
+            var draw = ++_drawCount;
             var stations = await _stationManager.GetStationsAsync();
+            if (draw != _drawCount)
+            {
+                return;
+            }
             var zoom = _map.CameraPosition.Zoom;
 
             _map.Clear();
@@ -441,11 +446,6 @@ namespace NorviTo.Droid.Activities
         {
             base.OnActivityResult(requestCode, resultCode, data);
 
-            if ((requestCode == STATION_UPDATE_REQUEST) && (resultCode == Result.Ok))
-            {
-                _settings.MapUpdatePending = true;
-            }
-
             if ((resultCode != Result.Ok) || (data == null))
             {
                 InvalidateOptionsMenu();
@@ -463,9 +463,6 @@ namespace NorviTo.Droid.Activities
                             var intent = new Intent(this, typeof(StationPriceUpdateActivity));
                             intent.PutExtra("Station.LocalId", stationId);
                             StartActivityForResult(intent, STATION_UPDATE_REQUEST);
-                            break;
-                        case "ConfirmStation":
-                            ConfirmStation(stationId);
                             break;
                         case "AddStation":
                             StartActivityForResult(new Intent(this, typeof(AddStationWizard)), ADD_STATION_REQUEST);
@@ -485,37 +482,6 @@ namespace NorviTo.Droid.Activities
             }
 
             InvalidateOptionsMenu();
-        }
-
-        async private void ConfirmStation(int stationId)
-        {
-            try
-            {
-                if (await _stationManager.ConfirmStationPriceAsync(stationId))
-                {
-                    MobileAnalyticsManager.RecordEvent(new CustomEvent("Station Price Confirmed"));
-                    Toast.MakeText(this, "Station Price Confirmed", ToastLength.Long).Show();
-                }
-                else
-                {
-                    Toast.MakeText(this, "Station Price Confirmation Failed - Please Try Again", ToastLength.Long).Show();
-                }
-            }
-            catch (Exception ex)
-            {
-                if (ex is NorviToHttpRedirectException)
-                {
-                    new AlertDialog.Builder(this)
-                        .SetTitle("Price Confirmation Failed")
-                        .SetMessage("Connection to NorviTo webservice is being redirected - if you are connected to a Wifi hotspot your connection may be requiring authentication.")
-                        .SetPositiveButton("OK", (s, e) => { })
-                    .Show();
-                }
-                else
-                {
-                    Toast.MakeText(this, "Station Price Confirmation Failed - Please Try Again", ToastLength.Long).Show();
-                }
-            }
         }
     }
 }

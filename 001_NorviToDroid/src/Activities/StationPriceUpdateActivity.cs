@@ -16,7 +16,8 @@ namespace NorviTo.Droid.Activities
 {
     /// <summary>
     /// Reports a new price for the station given as "Station.LocalId", or confirms its current
-    /// price. A successful update or confirmation returns Result.Ok to the caller.
+    /// price. A successful update or confirmation has the map redrawn and returns Result.Ok to the
+    /// caller.
     /// </summary>
     [Activity(Label = "Update Station Price", Icon = "@drawable/ic_action_edit")]
     public class StationPriceUpdateActivity : BaseActivity
@@ -154,6 +155,7 @@ namespace NorviTo.Droid.Activities
                 {
                     MobileAnalyticsManager.RecordEvent(new CustomEvent(successMessage));
                     Toast.MakeText(this, successMessage, ToastLength.Long).Show();
+                    TinyIoCContainer.Current.Resolve<ISettings>().MapUpdatePending = true;
                     SetResult(Result.Ok);
                     Finish();
                     return;

@@ -116,7 +116,6 @@ namespace NorviTo.Droid.Fragments
             var newStation = this.CreateNewStation();
             AddStationResult result = await _stationManager.AddNewStation(newStation);
 
-            // On failure the buttons stay disabled, so the user cannot retry from this page.
             this._busyIndicator.Visibility = ViewStates.Gone;
 
             if (result.Successful)
@@ -127,6 +126,8 @@ namespace NorviTo.Droid.Fragments
             }
 
             Toast.MakeText(this.Context, "Failed to Add New Station", ToastLength.Short).Show();
+            this._cancel.Enabled = true;
+            this._addStation.Enabled = true;
         }
 
         public PickedPlace SelectedPlace { get; set; }
