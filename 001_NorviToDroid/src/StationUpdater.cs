@@ -76,6 +76,7 @@ namespace NorviTo.Droid
         /// </summary>
         public async Task Start()
         {
+            IsUpdating = true;
             try
             {
                 if (!CrossConnectivity.Current.IsConnected)
@@ -339,8 +340,8 @@ namespace NorviTo.Droid
                 var notificationText = string.Empty;
 
                 // The message shown comes from the innermost exception: either the last inner
-                // exception of an AggregateException or the end of the InnerException chain.
-                // Flatten returns a new instance, and its result is not used here.
+                // exception of the flattened AggregateException or the end of the InnerException
+                // chain.
                 if (capturedException.SourceException.InnerException == null)
                 {
                     notificationText = capturedException.SourceException.Message;
@@ -348,7 +349,7 @@ namespace NorviTo.Droid
                 else if (capturedException.SourceException is AggregateException)
                 {
                     var ae = (AggregateException)capturedException.SourceException;
-                    ae.Flatten();
+                    ae = ae.Flatten();
                     notificationText = ae.InnerExceptions.Last().Message;
                 }
                 else

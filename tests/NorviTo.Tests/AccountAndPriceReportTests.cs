@@ -92,7 +92,10 @@ namespace NorviTo.Tests
             app.Run("dialog OK", "menu menuLogin", "network none", "tap registerButton");
             Assert.Contains("toast: Unable to access Internet, please try again later.", Login(app, name, "norvito123"));
 
-            app.Run("network wifi");
+            // Register offline leaves its button, and the Register screen's own, for a retry.
+            Assert.StartsWith("=== Register [RegisterActivity]", app.Run("network wifi", "tap registerButton"));
+            Assert.Contains("toast: Username is required", app.Run("network none", "tap registerOkButton", "network wifi", "tap registerOkButton"));
+            app.Run("back");
             _server.Server.Stop();
             try
             {

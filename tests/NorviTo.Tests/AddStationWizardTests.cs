@@ -12,8 +12,11 @@ namespace NorviTo.Tests
     [Collection("StubServer")]
     public class AddStationWizardTests
     {
+        private readonly StubServerFixture _server;
+
         public AddStationWizardTests(StubServerFixture server)
         {
+            _server = server;
             string file = Path.Combine(server.DataFolder, "places.json"), places = File.ReadAllText(file);
             if (!places.Contains("inverness-autogas"))
                 File.WriteAllText(file, places.TrimEnd().TrimEnd(']') + @",
@@ -101,6 +104,14 @@ namespace NorviTo.Tests
             string refused = app.Run("type txtAddress Hyde Road", "select spnCarriageway 1", "tap btnAddStation");
             Assert.Contains("toast: Failed to Add New Station", refused);
             Assert.DoesNotContain("(disabled)", refused);
+
+            // The server out of reach: the same, and the app goes on.
+            _server.Server.Stop();
+            try { refused = app.Run("tap btnAddStation"); }
+            finally { _server.Server.Start(_server.Server.Port, _server.DataFolder); }
+            Assert.Contains("toast: Failed to Add New Station", refused);
+            Assert.DoesNotContain("(disabled)", refused);
+            Assert.Empty(app.Device.Crashes);
         }
 
         [Fact]

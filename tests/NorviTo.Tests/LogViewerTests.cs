@@ -2,6 +2,8 @@ using Android.Widget;
 using NorviTo.Droid;
 using NorviTo.Shared.Interfaces;
 using NorviTo.Shared.Models;
+using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using TinyIoC;
 using Xunit;
@@ -86,6 +88,14 @@ namespace NorviTo.Tests
             Assert.Contains($"opened outside the app: android.intent.action.VIEW geo:0,0?q={s.PostCode}", app.Run("tap dialog_navigateButton"));
             app.Run("back");
 
+            // No postcode: the coordinates, with a decimal point on a device that writes a comma.
+            s.PostCode = null;
+            s.LastUpdated = s.LastUpdated.AddMinutes(1);
+            await Repo.UpdateStationAsync(s);
+            app.Device.Looper.Run(() => CultureInfo.CurrentCulture = new CultureInfo("de-DE"));
+            Assert.Contains(FormattableString.Invariant($"VIEW geo:{s.Latitude},{s.Longitude}"), app.Run("select logList increased", "tap dialog_navigateButton"));
+            app.Run("back");
+
             Assert.Contains("dialog_price TextView \"Station Closed\" (red)", app.Run("select logList reduced"));
             app.Run("tap closeDialog");
             Assert.Contains("dialog_price TextView \"No Price Available\" (red)", app.Run("select logList confirmed as"));
@@ -100,9 +110,10 @@ namespace NorviTo.Tests
             using var app = AppWithStationLogs();
             var settings = TinyIoCContainer.Current.Resolve<ISettings>();
             var s = Station(1);
+            app.Device.Looper.Run(() => CultureInfo.CurrentCulture = new CultureInfo("de-DE"));
             app.Run("select logList increased");
 
-            var expected = new[] { $"{s.Name},{s.Road},{s.PostCode}", s.PostCode, $"{s.Latitude},{s.Longitude}" };
+            var expected = new[] { $"{s.Name},{s.Road},{s.PostCode}", s.PostCode, FormattableString.Invariant($"{s.Latitude},{s.Longitude}") };
             for (int option = 1; option <= 3; option++)
             {
                 settings.ClipboardOptions = option;

@@ -1,6 +1,9 @@
+using Android.App;
 using Android.Content;
+using NorviTo.Droid;
 using NorviTo.Droid.Activities;
 using NorviTo.Shared.Interfaces;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -78,17 +81,36 @@ namespace NorviTo.Tests
             screen = app.Run("back", "menu menuLogin", "type usernameEntry tester@mail.example", "type passwordEntry norvito123",
                 "tap loginButton", "menu menuStationLists", "menu menuListStationsConfirmedByMe");
             var name = Names(screen)[1];
-            Assert.Contains($"stationName TextView \"{name}\"", app.Run("tap editButton 1"));
-            Assert.StartsWith("=== Update Station Price [StationPriceUpdateActivity]", app.Run("screen"));
 
-            screen = app.Run("back", "tap directionsButton 1");
-            Assert.Matches(@"opened outside the app: android\.intent\.action\.VIEW geo:[\d.-]+,[\d.-]+", screen);
+            // Row 0's views recycled for row 1, as the list does when it scrolls, on a device that
+            // writes decimals with a comma.
+            void Recycle() => app.Device.Looper.Run(() =>
+            {
+                var list = ((ListActivity)app.Device.Top).ListView;
+                var row = list.FindViewById(Resource.Id.mapButton);
+                while (row.Parent != null)
+                    row = row.Parent;
+                list.Adapter.GetView(1, row, list);
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            });
+            Recycle();
+            Assert.Contains($"stationName TextView \"{name}\"", app.Run("tap editButton 0"));
+            Assert.StartsWith("=== Update Station Price [StationPriceUpdateActivity]", app.Run("screen"));
+            Assert.Single(app.Device.Stack.OfType<StationPriceUpdateActivity>());
+
+            app.Run("back");
+            Recycle();
+            screen = app.Run("tap directionsButton 0");
+            Assert.Matches(@"opened outside the app: android\.intent\.action\.VIEW geo:-?\d+\.\d+,-?\d+\.\d+(\s|$)", screen);
+            Assert.Single(Regex.Matches(screen, "event: opened outside the app"));
             app.Run("back");
             app.Device.OutsideApps.Remove("geo");
             Assert.Contains("toast: Unable to locate any Navigation app on this device", app.Run("tap directionsButton 1"));
 
-            screen = app.Run("tap mapButton 1");
+            Recycle();
+            screen = app.Run("tap mapButton 0");
             Assert.StartsWith("=== NorviTo [StationMapActivity]", screen);
+            Assert.Equal(2, app.Device.Stack.OfType<StationMapActivity>().Count());
             int id = app.Device.Top.Intent.GetIntExtra("Station.LocalId", -1);
             Assert.Equal(name, (await TinyIoCContainer.Current.Resolve<INorviToRepository>().GetStationByIdAsync(id)).Name);
             Assert.Empty(app.Device.Crashes);
@@ -103,7 +125,10 @@ namespace NorviTo.Tests
             Assert.Contains("toast: Unable to Display Nearby Stations without Location Permission", screen);
             screen = app.Run("menu menuListStationsNearby");
             Assert.Contains("--- dialog: Location Permission Required ---", screen);
-            screen = app.Run("dialog OK", "grant location");
+            screen = app.Run("dialog OK", "grant coarse");
+            Assert.Contains("toast: Unable to Display Nearby Stations without Location Permission", screen);
+            Assert.Empty(Names(screen));
+            screen = app.Run("menu menuListStationsNearby", "dialog OK", "grant location");
             Assert.Contains("Ardwick Autogas", Names(screen));
 
             // Location services off: the dialog; turned on, the list; the dialog's OK opens the settings.
@@ -112,7 +137,10 @@ namespace NorviTo.Tests
             Assert.Contains("Ardwick Autogas", Names(app.Run("tap btnCancel", "providers on")));
             app.Run("providers off", "menu menuListStationsNearby");
             Assert.StartsWith("=== (outside the app: android.settings.LOCATION_SOURCE_SETTINGS", app.Run("tap btnOk"));
-            Assert.Contains("Ardwick Autogas", Names(app.Run("providers on", "back")));
+            int logged = app.Device.Log.Count;
+            app.Run("providers on");
+            Assert.DoesNotContain(app.Device.Log.Skip(logged), l => l.Contains("provider enabled"));
+            Assert.Contains("Ardwick Autogas", Names(app.Run("back")));
 
             // No stations around: the footer's Refresh reloads.
             screen = app.Run("location 10 10", "menu menuListStationsNearby");

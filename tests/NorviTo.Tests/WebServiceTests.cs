@@ -52,7 +52,10 @@ namespace NorviTo.Tests
         public async Task StationManager_UpdatesAndConfirmsPrice_OnlyWhenTheApiTakesIt()
         {
             var (manager, repo, settings) = await CreateStationManagerAsync();
+            // A station stored before puts the local ids out of step with the remote ones.
+            await repo.InsertStationAsync(new Station { RemoteId = 100000, Name = "Stored" });
             await manager.RefreshStationListAync();
+            Assert.Equal((await _webService.GetStationsAsync()).Count + 1, await repo.GetStationCountAsync());
             int localId = (await repo.GetStationByRemoteIdAsync(4)).LocalId;
 
             // taken: the local price follows and the thresholds are refreshed and saved

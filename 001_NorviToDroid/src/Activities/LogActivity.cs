@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Android.App;
 using Android.Content;
 using Android.Graphics;
@@ -249,7 +250,7 @@ namespace NorviTo.Droid.Activities
 						}
 						else
 						{
-							copyValue = string.Format("{0},{1}", logStation.Latitude, logStation.Longitude);
+							copyValue = string.Format(CultureInfo.InvariantCulture, "{0},{1}", logStation.Latitude, logStation.Longitude);
 						}
 						Android.Content.ClipData clip = Android.Content.ClipData.NewPlainText("address", copyValue);
 						clipboard.PrimaryClip = clip;
@@ -319,15 +320,15 @@ namespace NorviTo.Droid.Activities
 				if (station != null)
 				{
 					// A postcode is preferred as a geo search query ("geo:0,0?q=..."). An empty
-					// postcode falls back to the stored coordinates.
-					if (station.PostCode.Length > 0)
+					// or missing postcode falls back to the stored coordinates.
+					if (!string.IsNullOrEmpty(station.PostCode))
 					{
 						var navIntent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(string.Format("geo:0,0?q={0}", station.PostCode)));
 						StartActivity(navIntent);
 					}
 					else
 					{
-						var navIntent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(string.Format("geo:{0},{1}", station.Latitude, station.Longitude)));
+						var navIntent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(string.Format(CultureInfo.InvariantCulture, "geo:{0},{1}", station.Latitude, station.Longitude)));
 						StartActivity(navIntent);
 					}
 				}
@@ -336,7 +337,10 @@ namespace NorviTo.Droid.Activities
 					Toast.MakeText(this, "Unable to resolve station!", ToastLength.Long).Show();
 				}
 			}
-			catch (Exception){}
+			catch (Exception)
+			{
+				Toast.MakeText(this, "Unable to locate any Navigation app on this device", ToastLength.Long).Show();
+			}
 		}
 
 		private void confirmButton_Click(Object sender, EventArgs e)

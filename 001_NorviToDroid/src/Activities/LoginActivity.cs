@@ -84,7 +84,7 @@ namespace NorviTo.Droid.Activities
             }
             else
             {
-                registerButton.Enabled = false;
+                registerButton.Enabled = true;
                 Toast.MakeText(this, "Unable to access Internet, please try again later.", ToastLength.Long).Show();
             }
         }

@@ -53,7 +53,7 @@ namespace NorviTo.Droid.Activities
             }
             else
             {
-                okButton.Enabled = false;
+                okButton.Enabled = true;
                 Toast.MakeText(this, "Unable to access Internet, please try again later.", ToastLength.Long).Show();
                 return;
             }

@@ -99,14 +99,17 @@ namespace NorviTo.Droid.Activities
         protected override void OnPause()
         {
             base.OnPause();
+
+            // Location updates stop while the activity is in the background; OnResume starts them
+            // again.
+            if (_locationManager != null)
+                _locationManager.OnPause();
         }
 
         protected override void OnDestroy()
         {
             base.OnDestroy();
 
-            // The location manager is paused only when the activity is destroyed, not on OnPause,
-            // so updates continue while the activity is in the background.
             if(_locationManager != null)
                 _locationManager.OnPause();
         }
@@ -309,7 +312,7 @@ namespace NorviTo.Droid.Activities
             }
             catch (System.Exception)
             {
-                // do nothing
+                Toast.MakeText(this, "Unable to Display Nearby Stations", ToastLength.Long).Show();
             }
         }
 
@@ -320,7 +323,7 @@ namespace NorviTo.Droid.Activities
             if ((int)Build.VERSION.SdkInt >= 23)
             {
                 // Only fine location is checked, but both coarse and fine are requested. The
-                // result is judged by the first entry, which is coarse.
+                // result is judged by the second entry, which is fine.
                 if (ContextCompat.CheckSelfPermission(this, Manifest.Permission.AccessFineLocation) != Permission.Granted)
                 {
                     string[] locationPermissions = {
@@ -377,9 +380,9 @@ namespace NorviTo.Droid.Activities
             { 
                 case LOCATION_PERMISSION_REQUEST_ID : 
                     // An empty grantResults array means the request was interrupted and counts as
-                    // not granted. A denial does nothing here; the next refresh shows the
-                    // no-permission toast.
-                    if (grantResults.Length > 0 && grantResults[0] == Permission.Granted) 
+                    // not granted. A denial of fine location does nothing here; the next refresh
+                    // shows the no-permission toast.
+                    if (grantResults.Length > 1 && grantResults[1] == Permission.Granted) 
                     { 
                         // start up the location manager platform native code
 

@@ -23,6 +23,11 @@ namespace NorviTo.Droid.Adapters
         private readonly List<Station> _data;
         private readonly Activity _context;
         private readonly bool _isLoggedIn;
+        /// <summary>
+        /// The click handler attached to each row button, so that a recycled row drops the handler
+        /// of the station it showed before.
+        /// </summary>
+        private readonly Dictionary<View, EventHandler> _buttonHandlers = new Dictionary<View, EventHandler>();
 
         public StationListAdapter(Activity context, IList<Station> stations, bool isLoggedIn)
         {
@@ -90,7 +95,7 @@ namespace NorviTo.Droid.Adapters
 
                 #endregion
 
-                editButton.Click += edit;
+                SetClickHandler(editButton, edit);
             }
             else
             {
@@ -118,7 +123,7 @@ namespace NorviTo.Droid.Adapters
             {
                 try
                 {
-                    var geoUri = Android.Net.Uri.Parse($"geo:{station.Latitude},{station.Longitude}");
+                    var geoUri = Android.Net.Uri.Parse(string.Format(CultureInfo.InvariantCulture, "geo:{0},{1}", station.Latitude, station.Longitude));
                     // StartActivity throws when no installed app handles the geo URI, which the
                     // catch turns into a toast.
                     var mapIntent = new Intent(Intent.ActionView, geoUri);
@@ -131,7 +136,7 @@ namespace NorviTo.Droid.Adapters
             };
             #endregion
 
-            directionsButton.Click += navEvt;
+            SetClickHandler(directionsButton, navEvt);
 
             // show on map
             var mapButton = view.FindViewById(Resource.Id.mapButton) as ImageButton;
@@ -140,9 +145,19 @@ namespace NorviTo.Droid.Adapters
             // The station id rides on the button so one shared handler can serve every row.
             mapButton.Tag = station.LocalId;
 
-            mapButton.Click += MapsButton_Click;
+            SetClickHandler(mapButton, MapsButton_Click);
 
             return view;
+        }
+
+        private void SetClickHandler(View button, EventHandler handler)
+        {
+            EventHandler previous;
+            if (_buttonHandlers.TryGetValue(button, out previous))
+                button.Click -= previous;
+
+            _buttonHandlers[button] = handler;
+            button.Click += handler;
         }
 
         private void MapsButton_Click(object sender, EventArgs e)

@@ -104,6 +104,7 @@ namespace NorviTo.Droid.Fragments
             }
             catch (Exception)
             {
+                Toast.MakeText(this.Context, "Unable to retrieve full place details", ToastLength.Short).Show();
             }
         }
 
@@ -131,7 +132,7 @@ namespace NorviTo.Droid.Fragments
 
                     if (this.results.Count() == 0)
                     {
-                        this.Activity.RunOnUiThread(() =>
+                        this.Activity?.RunOnUiThread(() =>
                         {
                             this._busyIndicator.Visibility = ViewStates.Gone;
                             this._noDataIndicator.Visibility = ViewStates.Visible;
@@ -140,7 +141,7 @@ namespace NorviTo.Droid.Fragments
                         return;
                     }
 
-                    this.Activity.RunOnUiThread(() =>
+                    this.Activity?.RunOnUiThread(() =>
                     {
                         var adapter = new NearbyStationListAdapter(base.Activity, this.results);
                         this._nearbySeachResults.Adapter = adapter;
@@ -150,7 +151,7 @@ namespace NorviTo.Droid.Fragments
                 }
                 catch (Exception ex)
                 {
-                    this.Activity.RunOnUiThread(() =>
+                    this.Activity?.RunOnUiThread(() =>
                     {
                         Toast.MakeText(this.Context, "An Unexpected Error has occured", ToastLength.Short).Show();
                         this._busyIndicator.Visibility = ViewStates.Gone;
@@ -160,7 +161,7 @@ namespace NorviTo.Droid.Fragments
             }
             else
             {
-                this.Activity.RunOnUiThread(() =>
+                this.Activity?.RunOnUiThread(() =>
                 {
                     Toast.MakeText(this.Context, "Unable to determine current location", ToastLength.Short).Show();
                     this._busyIndicator.Visibility = ViewStates.Gone;

@@ -104,7 +104,18 @@ namespace NorviTo.Droid.Fragments
             this._cancel.Enabled = false;
             this._addStation.Enabled = false;
 
-            if (!await this.IsValid())
+            bool isValid;
+            try
+            {
+                isValid = await this.IsValid();
+            }
+            catch (Exception ex)
+            {
+                this._toastErrorMessage = ex.Message;
+                isValid = false;
+            }
+
+            if (!isValid)
             {
                 Toast.MakeText(this.Context, this._toastErrorMessage, ToastLength.Long).Show();
                 this._busyIndicator.Visibility = ViewStates.Gone;
@@ -114,7 +125,15 @@ namespace NorviTo.Droid.Fragments
             }
 
             var newStation = this.CreateNewStation();
-            AddStationResult result = await _stationManager.AddNewStation(newStation);
+            AddStationResult result;
+            try
+            {
+                result = await _stationManager.AddNewStation(newStation);
+            }
+            catch (Exception)
+            {
+                result = new AddStationResult();
+            }
 
             this._busyIndicator.Visibility = ViewStates.Gone;
 
@@ -276,7 +295,7 @@ namespace NorviTo.Droid.Fragments
 
             // Only stations with a positive price count toward the mean, e.g. prices 50, 0 and 60
             // average to 55.
-            var average = total / count;
+            var average = count > 0 ? total / count : 0;
 
             this.SetRotorsToPrice(average);
         }
@@ -287,7 +306,7 @@ namespace NorviTo.Droid.Fragments
             // index 3 is '3'.
             var strPrice = string.Format("{0:00.0}", price);
 
-            this.Activity.RunOnUiThread(() =>
+            this.Activity?.RunOnUiThread(() =>
             {
                 this.priceTens.Value = int.Parse(strPrice.Substring(0, 1));
                 this.priceUnits.Value = int.Parse(strPrice.Substring(1, 1));

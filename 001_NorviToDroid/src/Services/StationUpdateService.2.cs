@@ -112,10 +112,11 @@ namespace NorviTo.Droid.Services
                     StopSelf();
 
                 }
-                else {
+                else if (_updateTask == null || _updateTask.IsCompleted) {
                     // The update runs on a thread-pool task so the service's main thread is not
-                    // blocked; RunUpdateAsync calls StopSelf when it finishes.
-                    Task.Run(() => RunUpdateAsync());
+                    // blocked; RunUpdateAsync calls StopSelf when it finishes. A start that comes
+                    // while a run goes on starts no second run beside it.
+                    _updateTask = Task.Run(() => RunUpdateAsync());
                 }
             }
             else {
@@ -131,8 +132,7 @@ namespace NorviTo.Droid.Services
         }
 
         /// <summary>
-        /// Swallows every exception, so a failure here ends the run without logging or
-        /// notification.
+        /// A failure here ends the run with an error log and no notification.
         /// </summary>
         private async Task RunUpdateAsync() {
             try {
@@ -179,7 +179,9 @@ namespace NorviTo.Droid.Services
 
                 StopSelf();
             }
-            catch (Exception) {
+            catch (Exception ex) {
+                StopSelf();
+                await _repo.AddLogAsync(new Log { Message = $"Error Updating Stations: {ex.Message}", LogTypeId = (int)LogType.Error, LogDate = DateTime.Now });
             }
         }
 
@@ -195,8 +197,9 @@ namespace NorviTo.Droid.Services
         public async Task UpdateStationListAsync() {
             ExceptionDispatchInfo capturedException = null;
             try {
-                // The counters are fields shared with the processing methods, so they are reset at
-                // the start of each run.
+                // The counters and the success flag are fields shared with the processing methods,
+                // so they are reset at the start of each run.
+                completedSuccessfully = false;
                 addedCount = 0;
                 updatedCount = 0;
                 deletedCount = 0;
@@ -374,7 +377,7 @@ namespace NorviTo.Droid.Services
                     currentExceptionText = capturedException.SourceException.Message;
                 else if (capturedException.SourceException is AggregateException) {
                     AggregateException ae = (AggregateException)capturedException.SourceException;
-                    ae.Flatten();
+                    ae = ae.Flatten();
                     currentExceptionText = ae.InnerExceptions.Last().Message;
                 }
                 else {
@@ -576,6 +579,8 @@ namespace NorviTo.Droid.Services
         private int updatedCount;
         private int deletedCount;
         private int errorCount;
+
+        private Task _updateTask;
 
     }
 
