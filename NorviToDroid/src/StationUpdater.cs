@@ -354,10 +354,10 @@ namespace NorviTo.Droid
                 }
                 else
                 {
-                    var esrchInnerEx = capturedException.SourceException.InnerException;
-                    while (esrchInnerEx.InnerException != null)
-                        esrchInnerEx = esrchInnerEx.InnerException;
-                    notificationText = esrchInnerEx.Message;
+                    var innermostException = capturedException.SourceException.InnerException;
+                    while (innermostException.InnerException != null)
+                        innermostException = innermostException.InnerException;
+                    notificationText = innermostException.Message;
                 }
 
 

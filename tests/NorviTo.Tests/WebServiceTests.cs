@@ -54,7 +54,7 @@ namespace NorviTo.Tests
             var (manager, repo, settings) = await CreateStationManagerAsync();
             // A station stored before puts the local ids out of step with the remote ones.
             await repo.InsertStationAsync(new Station { RemoteId = 100000, Name = "Stored" });
-            await manager.RefreshStationListAync();
+            await manager.RefreshStationListAsync();
             Assert.Equal((await _webService.GetStationsAsync()).Count + 1, await repo.GetStationCountAsync());
             int localId = (await repo.GetStationByRemoteIdAsync(4)).LocalId;
 

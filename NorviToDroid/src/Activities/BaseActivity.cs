@@ -30,8 +30,7 @@ namespace NorviTo.Droid.Activities
             {
                 if (_manager == null)
                 {
-                    var x = (NorviToApplication)Application;
-                    _manager = x.AnalyticsManager;
+                    _manager = ((NorviToApplication)Application).AnalyticsManager;
                 }
                 return _manager;
             }

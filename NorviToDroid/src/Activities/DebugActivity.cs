@@ -52,10 +52,10 @@ namespace NorviTo.Droid.Activities
         /// </summary>
         private async void GetStationCount()
         {
-            var _database = TinyIoCContainer.Current.Resolve<INorviToRepository>();
-            var c = await _database.GetStationCountAsync();
+            var repository = TinyIoCContainer.Current.Resolve<INorviToRepository>();
+            var stationCount = await repository.GetStationCountAsync();
             var countTextView = FindViewById<TextView>(Resource.Id.stationCountTextView);
-            countTextView.Text = c.ToString();
+            countTextView.Text = stationCount.ToString();
         }
 
         private async void stationButton_Click(object sender, System.EventArgs e)
@@ -65,15 +65,15 @@ namespace NorviTo.Droid.Activities
 
         private async Task FetchStation()
         {
-            var _database = TinyIoCContainer.Current.Resolve<INorviToRepository>();
+            var repository = TinyIoCContainer.Current.Resolve<INorviToRepository>();
 
-            // Task.Run unwraps a Task-returning lambda, so x is the Station itself and not a Task.
-            var x = await Task<Station>.Run(() =>
+            // Task.Run unwraps a Task-returning lambda, so station is the Station itself and not a Task.
+            var station = await Task<Station>.Run(() =>
             {
-                return _database.GetStationByIdAsync(2135);
+                return repository.GetStationByIdAsync(2135);
             });
 
-            stationName.Text = x.Name;
+            stationName.Text = station.Name;
         }
 
         private void fetchButton_Click(object sender, System.EventArgs e)

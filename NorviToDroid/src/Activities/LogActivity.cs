@@ -53,8 +53,8 @@ namespace NorviTo.Droid.Activities
 			SetContentView (Resource.Layout.LogViewer);
 
 			_settings = TinyIoCContainer.Current.Resolve<ISettings> ();
-			var _norviToRepository = TinyIoCContainer.Current.Resolve<INorviToRepository>();
-			_viewModel = new LogViewerViewModel(_norviToRepository,_settings);
+			var norviToRepository = TinyIoCContainer.Current.Resolve<INorviToRepository>();
+			_viewModel = new LogViewerViewModel(norviToRepository,_settings);
 			_viewModel.OnLogsChanged += _viewModel_OnLogsChanged;
 			_viewModel.IsBusyChanged += _viewModel_IsBusyChanged;
 

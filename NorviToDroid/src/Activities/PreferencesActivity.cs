@@ -12,7 +12,7 @@ namespace NorviTo.Droid.Activities
     public class PreferencesActivity : PreferenceActivity, ISharedPreferencesOnSharedPreferenceChangeListener
     {
         ISharedPreferences preferences;
-        bool devOpsChanged = false;
+        bool devOptionsChanged = false;
 
         protected override void OnCreate(Bundle bundle)
         {
@@ -48,7 +48,7 @@ namespace NorviTo.Droid.Activities
         /// </summary>
         public override void OnBackPressed()
         {
-            if (devOpsChanged)
+            if (devOptionsChanged)
             {
                 var preferences = PreferenceManager.GetDefaultSharedPreferences(this);                
                 var enableDevOptions = preferences.GetBoolean(GetString(Resource.String.EnableDevOptions), false);
@@ -114,7 +114,7 @@ namespace NorviTo.Droid.Activities
             }
             else if (key == GetString(Resource.String.EnableDevOptions))
             {
-                devOpsChanged = true;
+                devOptionsChanged = true;
             }
         }
     }

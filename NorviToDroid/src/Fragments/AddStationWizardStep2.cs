@@ -65,10 +65,10 @@ namespace NorviTo.Droid.Fragments
             this._postcode = view.FindViewById<TextView>(Resource.Id.txtPostCode);
 
             this._carriageway = view.FindViewById<Spinner>(Resource.Id.spnCarriageway);
-            var carriageWayadapter = ArrayAdapter.CreateFromResource(
+            var carriagewayAdapter = ArrayAdapter.CreateFromResource(
                 this.Context, Resource.Array.CarriagewayOptions, Android.Resource.Layout.SimpleSpinnerItem);
-            carriageWayadapter.SetDropDownViewResource(Android.Resource.Layout.SimpleSpinnerDropDownItem);
-            this._carriageway.Adapter = carriageWayadapter;
+            carriagewayAdapter.SetDropDownViewResource(Android.Resource.Layout.SimpleSpinnerDropDownItem);
+            this._carriageway.Adapter = carriagewayAdapter;
 
             // Price Rotors
             this.priceTens = view.FindViewById<NumberPicker>(Resource.Id.np_PriceTens);

@@ -20,11 +20,11 @@ namespace NorviTo.Droid.Fragments
         {
             var view = inflater.Inflate(NorviTo.Droid.Resource.Layout.fragment_std_dialog, container, false);
             view.FindViewById<TextView>(NorviTo.Droid.Resource.Id.tvMessage).Text = @"Unable to determine current location. Do you want to enable Location Services now?";
-            var btn1 = view.FindViewById<Button>(NorviTo.Droid.Resource.Id.btnCancel);
-            btn1.SetOnClickListener(this);
-            var btn2 = view.FindViewById<Button>(NorviTo.Droid.Resource.Id.btnOk);
-            btn2.SetOnClickListener(this);
-            btn2.RequestFocus();
+            var cancelButton = view.FindViewById<Button>(NorviTo.Droid.Resource.Id.btnCancel);
+            cancelButton.SetOnClickListener(this);
+            var okButton = view.FindViewById<Button>(NorviTo.Droid.Resource.Id.btnOk);
+            okButton.SetOnClickListener(this);
+            okButton.RequestFocus();
 
             var dlg = this.Dialog;
             dlg.SetTitle("Location Services Disabled");

@@ -23,14 +23,14 @@ namespace NorviTo.Droid.Helpers {
    /// Returns the fixed value given in the constructor; true consumes every touch on the view.
    /// </summary>
    internal class OnTouchListener : Java.Lang.Object, View.IOnTouchListener {
-        private readonly bool _action;
+        private readonly bool _consumeTouch;
 
-        public OnTouchListener(bool action) {
-            _action = action;
+        public OnTouchListener(bool consumeTouch) {
+            _consumeTouch = consumeTouch;
         }
 
         public bool OnTouch(View v, MotionEvent e) {
-            return _action;
+            return _consumeTouch;
         }
     }
 }

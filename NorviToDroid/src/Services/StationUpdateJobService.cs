@@ -22,8 +22,8 @@ namespace NorviTo.Droid.Services
             // retry is requested.
             Task.Run(async () =>
             {
-                StationUpdater _stationUpdater = new StationUpdater(context);
-                await _stationUpdater.Start();
+                StationUpdater stationUpdater = new StationUpdater(context);
+                await stationUpdater.Start();
                 JobFinished(jobParameters, false);
             });
 

@@ -15,11 +15,7 @@ namespace NorviTo.Shared.Interfaces
         Task<IList<Station>> GetStationsAsync();
         Task<Station> GetStationAsync(int stationId);
         Task<Station> GetStationByRemoteIdAsync(int stationId);
-        /// <summary>
-        /// "Aync" is spelled that way in the member name, so implementations and callers must use
-        /// that spelling.
-        /// </summary>
-        Task RefreshStationListAync();
+        Task RefreshStationListAsync();
         Task<bool> UpdateStationPriceAsync(int stationId, decimal newStationPrice);
         Task<IList<Station>> DownloadStationsAsync();
         Task<StationUpdateResult> UpdateStationAsync(Station updatedStation, bool refreshThresholds = false);

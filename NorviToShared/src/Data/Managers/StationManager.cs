@@ -110,7 +110,7 @@ namespace NorviTo.Shared.Data.Managers
         /// Used to refresh the existing list of stations in the local database...
         /// </summary>
         /// <returns></returns>
-        public async Task RefreshStationListAync()
+        public async Task RefreshStationListAsync()
         {
             // get a list of the latest stations from the webservice...
             IList<Station> downloadedStations = await DownloadStationsAsync().ConfigureAwait(false);
