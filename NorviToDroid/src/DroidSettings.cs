@@ -168,14 +168,14 @@ namespace NorviTo.Droid
                 var longitude = _prefs.GetFloat(_context.GetString(Resource.String.settingsLastKnownLongitudeKey), -3.988f);
                 var zoomLevel = _prefs.GetFloat(_context.GetString(Resource.String.settingsLastKnownMapZoomLevelKey), 5f);
 
-                return new MapPosition { Latitude = (double)latitude, Longitude = (double)longitude, ZoomLevel = zoomLevel };
+                return new MapPosition { Latitude = latitude, Longitude = longitude, ZoomLevel = zoomLevel };
             }
             set
             {
                 var editor = _prefs.Edit();
                 editor.PutFloat(_context.GetString(Resource.String.settingsLastKnownLatitudeKey), (float)value.Latitude);
                 editor.PutFloat(_context.GetString(Resource.String.settingsLastKnownLongitudeKey), (float)value.Longitude);
-                editor.PutFloat(_context.GetString(Resource.String.settingsLastKnownMapZoomLevelKey), (float)value.ZoomLevel);
+                editor.PutFloat(_context.GetString(Resource.String.settingsLastKnownMapZoomLevelKey), value.ZoomLevel);
                 editor.Commit();
             }
         }

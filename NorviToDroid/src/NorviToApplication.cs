@@ -115,11 +115,11 @@ namespace NorviTo.Droid
         {
             // Set up the IoC container.
             // NOTE: all the lambdas are required to support construct injection.
-			TinyIoCContainer.Current.Register<ISettings>((ISettings)new DroidSettings());
-            TinyIoCContainer.Current.Register<IHttpClient>((IHttpClient)new HttpClientWrapper(false));
+			TinyIoCContainer.Current.Register<ISettings>(new DroidSettings());
+            TinyIoCContainer.Current.Register<IHttpClient>(new HttpClientWrapper(false));
 			TinyIoCContainer.Current.Register<ICrypto>(new Crypto());
 			TinyIoCContainer.Current.Register<INorviToWebService>((c, p) => new NorviToWebService(TinyIoCContainer.Current.Resolve<IHttpClient>(), CultureInfo.CreateSpecificCulture("en-GB")));
-            TinyIoCContainer.Current.Register<INorviToRepository>((INorviToRepository)new NorviToRepository(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "NorviTov2.db3")));
+            TinyIoCContainer.Current.Register<INorviToRepository>(new NorviToRepository(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "NorviTov2.db3")));
             TinyIoCContainer.Current.Register<IStationManager>((c, p) => new StationManager(TinyIoCContainer.Current.Resolve<INorviToRepository>(), TinyIoCContainer.Current.Resolve<INorviToWebService>(), TinyIoCContainer.Current.Resolve<ISettings>()));
 			TinyIoCContainer.Current.Register<ILoggingDataManager>((c, p) => new LoggingDataManager(TinyIoCContainer.Current.Resolve<INorviToRepository>()));
 			TinyIoCContainer.Current.Register<IGoogleWebService>(new GoogleWebService());
@@ -145,8 +145,8 @@ namespace NorviTo.Droid
             if (!scheduler.AllPendingJobs.Any(x => x.Id == jobId) && settings.EnableBackgroundUpdates)
             {
                 // Create the job to be scheduled and persisted..
-                var t = Java.Lang.Class.FromType(typeof(StationUpdateJobService));
-                var serviceToSchedule = new ComponentName(this.ApplicationContext, t);
+                var javaClass = Java.Lang.Class.FromType(typeof(StationUpdateJobService));
+                var serviceToSchedule = new ComponentName(this.ApplicationContext, javaClass);
 
                 var jobInfo = new JobInfo.Builder(jobId, serviceToSchedule)
                                     .SetPeriodic(43200000L, 3600000L)

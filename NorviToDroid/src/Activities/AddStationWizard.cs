@@ -53,7 +53,7 @@ namespace NorviTo.Droid.Activities
 
         private void WizardPagerAdapter_OnPlacePicked(object sender,EventArgs e)
         {
-            _wizardPager.CurrentItem = (1);
+            _wizardPager.CurrentItem = 1;
         }
 
         /// <summary>

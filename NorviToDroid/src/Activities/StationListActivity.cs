@@ -116,8 +116,7 @@ namespace NorviTo.Droid.Activities
 
         public override bool OnCreateOptionsMenu(IMenu menu)
         {
-            var inflater = this.MenuInflater;
-            inflater.Inflate(Resource.Layout.StationListMenu, menu);
+            this.MenuInflater.Inflate(Resource.Layout.StationListMenu, menu);
 
             return base.OnCreateOptionsMenu(menu);
         }
@@ -307,8 +306,7 @@ namespace NorviTo.Droid.Activities
                 ListView.Adapter = _adapter;
 
                 Fragments.StdDialogFragment dialog = new Fragments.StdDialogFragment();
-                var fragMan = this.FragmentManager;
-                dialog.Show(fragMan, "NoLocationServicesDialog");
+                dialog.Show(this.FragmentManager, "NoLocationServicesDialog");
             }
             catch (System.Exception)
             {

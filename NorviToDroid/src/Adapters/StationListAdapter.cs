@@ -78,7 +78,7 @@ namespace NorviTo.Droid.Adapters
 
             lastUpdated.Text = station.LastUpdated.ToShortDateString();
 
-            var editButton = view.FindViewById<ImageButton>(Resource.Id.editButton) as ImageButton;
+            var editButton = view.FindViewById<ImageButton>(Resource.Id.editButton);
 
             if (_isLoggedIn)
             {

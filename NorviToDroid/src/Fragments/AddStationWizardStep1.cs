@@ -127,8 +127,7 @@ namespace NorviTo.Droid.Fragments
                 {
                     // ConfigureAwait(false) keeps the continuation off the UI thread, hence
                     // RunOnUiThread below.
-                    var results = await this._googleWebService.GetNearbyStations(location.Latitude, location.Longitude).ConfigureAwait(false);
-                    this.results = results;
+                    this.results = await this._googleWebService.GetNearbyStations(location.Latitude, location.Longitude).ConfigureAwait(false);
 
                     if (this.results.Count() == 0)
                     {

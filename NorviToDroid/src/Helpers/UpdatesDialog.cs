@@ -37,7 +37,7 @@ namespace NorviTo.Droid.Helpers
                    text = f.ReadToEnd();
                 }
 
-                var builder = new Android.App.AlertDialog.Builder(_context)
+                new Android.App.AlertDialog.Builder(_context)
                     .SetTitle($"Welcome to the new version of NorviTo for Android")
                     .SetMessage(text)
                     .SetCancelable(false)

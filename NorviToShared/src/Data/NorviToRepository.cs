@@ -121,7 +121,7 @@ namespace NorviTo.Shared.Data
             try
             {
                 // we have to fudge the radius with a as there are no SQL functions available to calculate distance
-                double R = double.Parse(nearbyRadius.ToString()) * 0.0144927536231884;
+                double R = nearbyRadius * 0.0144927536231884;
 
                 // Min/Max latitude and longitude of the device
                 double maxLat = location.Latitude + R;

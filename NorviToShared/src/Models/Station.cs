@@ -30,7 +30,7 @@ namespace NorviTo.Shared.Models
             tempPrice = tempPrice * 10;
             // Truncate keeps the leading digit; the remainder is shifted up for the next digit.
             pp.TensValue = (int)decimal.Truncate(tempPrice);
-            tempPrice = tempPrice - (decimal)pp.TensValue;
+            tempPrice = tempPrice - pp.TensValue;
             tempPrice = tempPrice * 10;
             pp.UnitsValue = (int)decimal.Truncate(tempPrice);
             tempPrice = tempPrice - pp.UnitsValue;
@@ -45,8 +45,7 @@ namespace NorviTo.Shared.Models
         /// </summary>
         public decimal SetPriceFromParts(PriceParts parts)
         {
-            decimal calcPr = (decimal)((parts.TensValue * 10) + parts.UnitsValue) + ((decimal)parts.DecimalValue / 10);
-            Price = calcPr;
+            Price = ((parts.TensValue * 10) + parts.UnitsValue) + ((decimal)parts.DecimalValue / 10);
             return Price;
         }
 
@@ -56,8 +55,7 @@ namespace NorviTo.Shared.Models
         /// </summary>
         public double DistanceFromLocation(double deviceLatitude, double deviceLongitude)
         {
-            double dist = Math.Sqrt(Math.Pow((deviceLatitude - Latitude), 2) + Math.Pow((deviceLongitude - Longitude), 2));
-            return dist;
+            return Math.Sqrt(Math.Pow((deviceLatitude - Latitude), 2) + Math.Pow((deviceLongitude - Longitude), 2));
         }
     }
 }

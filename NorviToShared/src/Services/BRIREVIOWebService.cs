@@ -22,8 +22,7 @@ namespace NorviTo.Shared.Services
                 var response = await _httpClient.GetAsync(new Uri(brirevioRequestUrl)).ConfigureAwait(false);
                 var responseString = await (response.Content.ReadAsStringAsync().ConfigureAwait(false));
                 // Fields are matched by the hyphenated JSON names declared on AppVersionInfo.
-                var jsonResponseObject = JsonConvert.DeserializeObject<AppVersionInfo>(responseString);
-                return jsonResponseObject;
+                return JsonConvert.DeserializeObject<AppVersionInfo>(responseString);
             }
             catch (Exception)
             {

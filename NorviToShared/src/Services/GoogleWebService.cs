@@ -35,7 +35,7 @@ namespace NorviTo.Shared.Services
                 {
                     // Every result must carry name, vicinity, geometry.location and place_id, or
                     // the indexer lookup or parse throws.
-                    results = (from x in (IEnumerable<JToken>)responseObject["results"] select new PlaceItem
+                    results = (from x in responseObject["results"] select new PlaceItem
                     {
                         Name = x["name"].ToString(),
                         Address = x["vicinity"].ToString(),

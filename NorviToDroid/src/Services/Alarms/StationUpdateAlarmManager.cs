@@ -11,7 +11,7 @@ namespace NorviTo.Droid.Services.Alarms {
         /// Uses a twelve-hour default interval.
         /// </summary>
         public static void SetAlarm(Context context, bool enabled) {
-            SetAlarm(context, enabled, (long)AlarmManager.IntervalHalfDay);
+            SetAlarm(context, enabled, AlarmManager.IntervalHalfDay);
         }
 
         public static void SetAlarm(Context context, bool enabled, long interval) {
@@ -54,7 +54,7 @@ namespace NorviTo.Droid.Services.Alarms {
 
             //Reschedule this alarm for 12 hours time
             var now = SystemClock.ElapsedRealtime();
-            alarmManager.SetInexactRepeating(AlarmType.ElapsedRealtimeWakeup, now + (long)AlarmManager.IntervalHalfDay, (long)AlarmManager.IntervalHalfDay, pendingIntent);
+            alarmManager.SetInexactRepeating(AlarmType.ElapsedRealtimeWakeup, now + AlarmManager.IntervalHalfDay, AlarmManager.IntervalHalfDay, pendingIntent);
 
             Log.Debug(logTag, "ReStartAlarm: Alarm Set On");
         }
