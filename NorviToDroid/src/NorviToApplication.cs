@@ -98,7 +98,7 @@ namespace NorviTo.Droid
                                                              );
 
             // Use alarm services for API < 24, else use job scheduler.
-            if ((int)Build.VERSION.SdkInt < 24)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.N)
             {
                 StartStationUpdateService();
             } else
@@ -149,7 +149,7 @@ namespace NorviTo.Droid
                 var serviceToSchedule = new ComponentName(this.ApplicationContext, javaClass);
 
                 var jobInfo = new JobInfo.Builder(jobId, serviceToSchedule)
-                                    .SetPeriodic(43200000L, 3600000L)
+                                    .SetPeriodic(AlarmManager.IntervalHalfDay, AlarmManager.IntervalHour)
                                     .SetPersisted(true)
                                     .SetRequiredNetworkType(settings.UpdatesOverWifiOnly ? NetworkType.Unmetered : NetworkType.Any)
                                     .Build();

@@ -61,7 +61,7 @@ namespace NorviTo.Droid
             // Notification channels exist only from API 26. On those versions a notification
             // posted to an unregistered channel is not shown. The sound is cleared so background
             // progress updates stay silent.
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O)
             {
                 var notificationChannel = new Android.App.NotificationChannel(notificationChannelId, notificationChannelName, Android.App.NotificationImportance.Default);
                 notificationChannel.SetSound(null, null);

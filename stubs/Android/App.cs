@@ -667,6 +667,7 @@ namespace Android.App
     public class AlarmManager : Java.Lang.Object
     {
         public const long IntervalHalfDay = 43200000L;
+        public const long IntervalHour = 3600000L;
 
         public void SetInexactRepeating(AlarmType type, long triggerAtMillis, long intervalMillis, PendingIntent operation)
         {

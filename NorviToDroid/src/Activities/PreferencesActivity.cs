@@ -89,7 +89,7 @@ namespace NorviTo.Droid.Activities
 
                 // Below API 24 the update check is scheduled through AlarmManager; from 24 up it
                 // goes through the job scheduler owned by the application object.
-                if ((int)Android.OS.Build.VERSION.SdkInt < 24)
+                if (Android.OS.Build.VERSION.SdkInt < Android.OS.BuildVersionCodes.N)
                 {
                     var state = value ? "Created" : "Cancelled";
                     StationUpdateAlarmManager.SetAlarm(this, value);

@@ -318,7 +318,7 @@ namespace NorviTo.Droid.Activities
         {
             // Runtime permission requests exist only from API 23. Below that, the manifest grant
             // is enough and the location manager is created directly.
-            if ((int)Build.VERSION.SdkInt >= 23)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 // Only fine location is checked, but both coarse and fine are requested. The
                 // result is judged by the second entry, which is fine.

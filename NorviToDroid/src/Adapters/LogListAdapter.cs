@@ -4,6 +4,7 @@ using System.Linq;
 using Android.App;
 using Android.Views;
 using Android.Widget;
+using NorviTo.Shared.Enumerations;
 using NorviTo.Shared.Models;
 
 namespace NorviTo.Droid.Adapters
@@ -52,42 +53,42 @@ namespace NorviTo.Droid.Adapters
             var displayDate = log.LogDate;
             switch (log.LogTypeId)
             {
-                case 1:
+                case (int)LogType.Error:
                     image.SetImageResource(Resource.Drawable.user);
                     break;
-                case 2:
-                case 3:
+                case (int)LogType.Warning:
+                case (int)LogType.Information:
                     image.SetImageResource(Resource.Drawable.bell);
                     break;
-                case 4:
-                case 5:
+                case (int)LogType.Debug:
+                case (int)LogType.SystemMessage:
                     image.SetImageResource(Resource.Drawable.alert);
                     break;
-                case 6:
+                case (int)LogType.StationAdded:
                     image.SetImageResource(Resource.Drawable.check);
                     displayDate = log.ActionDateTime;
                     break;
-                case 7:
+                case (int)LogType.StationDeleted:
                     image.SetImageResource(Resource.Drawable.pin);
                     displayDate = log.ActionDateTime;
                     break;
-                case 8:
+                case (int)LogType.PriceIncreased:
                     image.SetImageResource(Resource.Drawable.not_found);
                     displayDate = log.ActionDateTime;
                     break;
-                case 9:
+                case (int)LogType.PriceDecreased:
                     image.SetImageResource(Resource.Drawable.lock_closed);
                     displayDate = log.ActionDateTime;
                     break;
-                case 10:
+                case (int)LogType.PriceConfirmed:
                     image.SetImageResource(Resource.Drawable.lock_open);
                     displayDate = log.ActionDateTime;
                     break;
-                case 11:
+                case (int)LogType.PriceUnknown:
                     image.SetImageResource(Resource.Drawable.leaf);
                     displayDate = log.ActionDateTime;
                     break;
-                case 12:
+                case (int)LogType.LpgUnavailable:
                     image.SetImageResource(Resource.Drawable.hand);
                     displayDate = log.ActionDateTime;
                     break;

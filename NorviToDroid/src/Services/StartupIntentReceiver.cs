@@ -39,7 +39,7 @@ namespace NorviTo.Droid.Services
 
             // Below API 24 the update service is started directly. From API 24 a periodic job is
             // scheduled instead.
-            if ((int)Build.VERSION.SdkInt < 24)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.N)
             {
                 context.StartService(startupServiceIntent);
             }
@@ -55,12 +55,12 @@ namespace NorviTo.Droid.Services
                     var componentName = new Android.Content.ComponentName(context, javaClass);
 
                     var settings = TinyIoCContainer.Current.Resolve<ISettings>();
-                    // The job repeats every 43200000 ms (12 hours), with a flex window of 3600000
-                    // ms (1 hour). The job is persisted across reboots, which requires the
-                    // boot-completed permission. Its network constraint follows the Wi-Fi-only
-                    // setting as it stands at scheduling time.
+                    // The job repeats every 12 hours, with a flex window of 1 hour. The job is
+                    // persisted across reboots, which requires the boot-completed permission. Its
+                    // network constraint follows the Wi-Fi-only setting as it stands at scheduling
+                    // time.
                     var jobInfo = new JobInfo.Builder(jobId, componentName)
-                                             .SetPeriodic(43200000, 3600000)
+                                             .SetPeriodic(AlarmManager.IntervalHalfDay, AlarmManager.IntervalHour)
                                              .SetPersisted(true)
                                              .SetRequiredNetworkType(settings.UpdatesOverWifiOnly ? NetworkType.Unmetered : NetworkType.Any)
                                              .Build();

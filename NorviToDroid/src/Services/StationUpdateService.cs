@@ -140,7 +140,7 @@ namespace NorviTo.Droid.Services
                 if (await _webservice.CanConnectToWebserviceAsync()) {
                     Android.Util.Log.Debug(logTag, "OnStartCommand: Service is Starting");
 
-                    if (_settings.EnableBackgroundUpdates && (int)Build.VERSION.SdkInt < 24) {
+                    if (_settings.EnableBackgroundUpdates && Build.VERSION.SdkInt < BuildVersionCodes.N) {
 
                         Android.Util.Log.Debug(logTag, "OnStartCommand: Clearing Existing Alarm");
                         // The alarm is cancelled and then set again, so the next run is always one

@@ -515,9 +515,7 @@ namespace NorviTo.Shared.Data
         {
             try
             {
-                // The fixed ids 1 to 5 in this and the following methods must agree with the
-                // LogType values used when logs are written.
-                return await Connection.Table<Log>().Where(l => l.LogTypeId == 1).ToListAsync();
+                return await Connection.Table<Log>().Where(l => l.LogTypeId == (int)LogType.Error).ToListAsync();
             }
             catch (Exception e)
             {
@@ -529,7 +527,7 @@ namespace NorviTo.Shared.Data
         {
             try
             {
-                return await Connection.Table<Log>().Where(l => l.LogTypeId == 2).ToListAsync();
+                return await Connection.Table<Log>().Where(l => l.LogTypeId == (int)LogType.Warning).ToListAsync();
             }
             catch (Exception e)
             {
@@ -540,7 +538,7 @@ namespace NorviTo.Shared.Data
         {
             try
             {
-                return await Connection.Table<Log>().Where(l => l.LogTypeId == 3).ToListAsync();
+                return await Connection.Table<Log>().Where(l => l.LogTypeId == (int)LogType.Information).ToListAsync();
             }
             catch (Exception e)
             {
@@ -551,7 +549,7 @@ namespace NorviTo.Shared.Data
         {
             try
             {
-                return await Connection.Table<Log>().Where(l => l.LogTypeId == 4).ToListAsync();
+                return await Connection.Table<Log>().Where(l => l.LogTypeId == (int)LogType.Debug).ToListAsync();
             }
             catch (Exception e)
             {
@@ -562,7 +560,7 @@ namespace NorviTo.Shared.Data
         {
             try
             {
-                return await Connection.Table<Log>().Where(l => l.LogTypeId == 5).ToListAsync();
+                return await Connection.Table<Log>().Where(l => l.LogTypeId == (int)LogType.SystemMessage).ToListAsync();
             }
             catch (Exception e)
             {

@@ -28,7 +28,7 @@ namespace NorviTo.Droid.Services.Alarms {
                 alarmManager.SetInexactRepeating(AlarmType.ElapsedRealtimeWakeup, now + interval, interval, pendingIntent);
 
                 // The interval is in milliseconds, so 43200000 logs as 12 hours.
-                Log.Debug(logTag, $"SetAlarm: Alarm Set for Every [{interval/3600000}] Hour(s)");
+                Log.Debug(logTag, $"SetAlarm: Alarm Set for Every [{interval/AlarmManager.IntervalHour}] Hour(s)");
             }
             else {
                 alarmManager.Cancel(pendingIntent);
