@@ -67,7 +67,8 @@ namespace NorviTo.Droid.Activities
         {
             var repository = TinyIoCContainer.Current.Resolve<INorviToRepository>();
 
-            // Task.Run unwraps a Task-returning lambda, so station is the Station itself and not a Task.
+            // Task.Run unwraps a Task-returning lambda, so station is the Station itself and not a
+            // Task.
             var station = await Task<Station>.Run(() =>
             {
                 return repository.GetStationByIdAsync(2135);
